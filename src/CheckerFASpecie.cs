@@ -150,7 +150,7 @@ namespace Elvovik.HSC.Gibbs8dll
 
         /// <summary>
         /// indexFSet codes: 0 can be fixed, 1 fixed already, 2 linearly dependent on the basis, 3
-        /// the last undetermined specie of its phase.
+        /// the last undetermined specie of its phase, 4 dependent once such a specie is in the basis.
         /// </summary>
         void Check()
         {
@@ -199,6 +199,8 @@ namespace Elvovik.HSC.Gibbs8dll
                             // Return value is ignored; such a specie may already be dependent and
                             // is still marked 3.
                             AddToBasis(j);
+                            // Species that the new basis specie makes dependent get code 4.
+                            AddLinearlyDependent(4);
                         }
                     }
                 }

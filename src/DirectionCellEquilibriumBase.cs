@@ -189,7 +189,7 @@ namespace Elvovik.HSC.Gibbs8dll
                         }
                     }
                 }
-                else if (solver.isBigPhase[indexPhase])
+                else if (solver.isBigPhase[indexPhase] && resultPhase[indexPhase] > 0)
                 {
                     if (result[i] == 0)
                         resultCoeff += Math.Log(1e-300 / resultPhase[indexPhase]);

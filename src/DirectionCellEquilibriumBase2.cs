@@ -237,7 +237,7 @@ namespace Elvovik.HSC.Gibbs8dll
                         }
                     }
                 }
-                else if (solver.isBigPhase[nfInd])
+                else if (solver.isBigPhase[nfInd] && tmp_resultPhase[nfInd] > 0)
                 {
                     if (tmp_result[i] == 0)
                     {

@@ -106,6 +106,8 @@ namespace Elvovik.HSC.Gibbs8dll
                     else
                         resultCoeff += Math.Log(result[i] * solverFA.leftActivityInPhase[indexPhase] / resultPhase[indexPhase]);
                 }
+                else if (solverFA.IsSpecieFixedActivity(i))
+                    resultCoeff += Math.Log(solverFA.specieActivityExtend[i]);
                 v += resultCoeff * deltaResult[i];
             }
             return v;
@@ -154,8 +156,9 @@ namespace Elvovik.HSC.Gibbs8dll
                 }
                 // Each fixed-activity species is rescaled to activity * specieActivityExtend. The
                 // part of that change not explained by the delta is accumulated in
-                // deltaSpecieWithFA.
-                double activity = left / solverFA.leftActivityInPhase[indexPhase];
+                // deltaSpecieWithFA. A phase whose fixed activities leave nothing holds no amount.
+                double leftActivity = solverFA.leftActivityInPhase[indexPhase];
+                double activity = leftActivity > 0 ? left / leftActivity : 0;
                 for (int i = 0; i < size; i++)
                 {
                     int j = firstSpecie + i;

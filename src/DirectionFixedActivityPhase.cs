@@ -190,6 +190,8 @@ namespace Elvovik.HSC.Gibbs8dll
                     else
                         resultCoeff += Math.Log(result[i] * solverFA.leftActivityInPhase[indexPhase] / resultPhase[indexPhase]);
                 }
+                else if (solverFA.IsSpecieFixedActivity(i))
+                    resultCoeff += Math.Log(solverFA.specieActivityExtend[i]);
                 v += resultCoeff * deltaResult[i];
             }
             return v;

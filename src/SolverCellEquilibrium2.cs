@@ -100,8 +100,8 @@ namespace Elvovik.HSC.Gibbs8dll
                     {
                         if (curIndex + j != indexH2ONow)
                         {
-                            // Solutes get +1 and log(x/xH2O); water gets log of its mole fraction.
-                            resultCoeff[curIndex + j] = cc[curIndex + j] + 1;
+                            // Solutes get log(x/xH2O); water gets log of its mole fraction.
+                            resultCoeff[curIndex + j] = cc[curIndex + j];
                         }
                     }
                     if (resultPhase[nfx] < ZERO_VALUE)

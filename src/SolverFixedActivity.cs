@@ -59,6 +59,9 @@ namespace Elvovik.HSC.Gibbs8dll {
         int phaseSize = sizePhase[phase];
         if (phaseSize == 1) {
           resultCoeff[currentPhaseFirst] = cc[currentPhaseFirst];
+          if (IsSpecieFixedActivity(currentPhaseFirst)) {
+            resultCoeff[currentPhaseFirst] += Math.Log(specieActivityExtend[currentPhaseFirst]);
+          }
         } else {
           // In an empty phase, fixed species take their own activity and the others share whatever
           // activity is left in the phase.
@@ -121,6 +124,7 @@ namespace Elvovik.HSC.Gibbs8dll {
         foreach (var value in rowCalcData) {
           temp -= value;
         }
+        if (b[i] < 0) temp = -temp;
 
         result[n + i] += temp;
         // A negative slack is made positive by flipping the sign of its column, or of its basis

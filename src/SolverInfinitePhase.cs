@@ -116,7 +116,7 @@ namespace Elvovik.HSC.Gibbs8dll
         public void LoadData(int indexInfinitePhase, ref double[,] a, ref double[] b,
                 ref double[] c, ref int[] f, ref bool[] isInvariantPhase)
         {
-            LoadDataDebug(indexInfinitePhase, ref a, ref r, ref c, ref f, ref isInvariantPhase, null, 0);
+            LoadDataDebug(indexInfinitePhase, ref a, ref b, ref c, ref f, ref isInvariantPhase, null, 0);
         }
 
         public void LoadDataDebug(int indexInfinitePhase, ref double[,] a, ref double[] b, ref double[] c, ref int[] f, ref bool[] isInvariantPhase, string caption, int step)
@@ -129,6 +129,7 @@ namespace Elvovik.HSC.Gibbs8dll
                     this.a[i, j] = a[i, j];
             this.b = new double[b.Length];
             for (int i = 0; i < b.Length; i++) this.b[i] = b[i];
+            this.r = null;
             this.c = new double[c.Length];
             for (int i = 0; i < c.Length; i++) this.c[i] = c[i];
             var listF = new List<int>();
@@ -144,6 +145,7 @@ namespace Elvovik.HSC.Gibbs8dll
             }
             this.f = listF.ToArray();
             this.nf = this.f.Length;
+            this.indexInfinitePhase = indexInfinitePhase;
             this.debugMode = caption != null;
             this.caption = caption;
             this.step = step;
@@ -316,9 +318,9 @@ namespace Elvovik.HSC.Gibbs8dll
         }
 
         /// <summary>
-        /// Runs the exchange iterations from the starting amounts r. Returns false if any added
-        /// variable is still above EPS_ADDED_VARIABLE_AFTER_SOLVE. Otherwise it stores the trimmed
-        /// amounts and the objective value.
+        /// Runs the exchange iterations from the starting amounts r or the totals b. Returns false
+        /// if any added variable is still above EPS_ADDED_VARIABLE_AFTER_SOLVE. Otherwise it stores
+        /// the trimmed amounts and the objective value.
         /// </summary>
         public bool Solve()
         {
@@ -340,16 +342,19 @@ namespace Elvovik.HSC.Gibbs8dll
                     changesDecomposition[i][j] = -a[j, i];
                 isBasisColumn[i] = -1;
             }
-            for (int j = 0; j < n; j++) result[j] = r[j];
-            // The added columns start as the basis with amount 0, so the starting point satisfies
-            // the balances through r alone. indexBasisColumn has m+1 slots, and the last slot
-            // temporarily holds a candidate column.
+            for (int j = 0; j < n; j++) result[j] = r == null ? 0 : r[j];
+            // The added columns start as the basis. From r they hold 0, so the starting point
+            // satisfies the balances through r alone; from b the species start at 0 and each added
+            // column holds |b|, its row flipped where b is negative. indexBasisColumn has m+1
+            // slots, and the last slot temporarily holds a candidate column.
             for (int i = 0; i < m; i++)
             {
                 isBasisColumn[n + i] = i;
                 indexBasisColumn[i] = n + i;
                 changesDecomposition[n + i][i] = -1;
-                result[n + i] = 0;
+                result[n + i] = r == null ? Math.Abs(b[i]) : 0;
+                if (r == null && b[i] < 0)
+                    for (int j = 0; j < n; j++) changesDecomposition[j][i] = -changesDecomposition[j][i];
             }
             double[] coefficientsMinimize = new double[nm];
             nIter = 0;
@@ -608,7 +613,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                     int phase = indexPhase[index];
                                     newsumMoles[phase] += valuesResult[i];
                                 }
-                                newsumMoles[indexPhase[j]] += changeBasis1;
+                                if (!constSpecie[j]) newsumMoles[indexPhase[j]] += changeBasis1;
                                 for (int i = 0; i <= m; i++)
                                 {
                                     int index = indexBasisColumn[i];
@@ -775,7 +780,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                         {
                                             if (Math.Abs(changesDecomposition[sumCount + j][i]) >
                                                     EPS_DECOMPOSITION)
-                                                deltaX[indexBasisColumn[i]] =
+                                                deltaX[indexBasisColumn[i]] +=
                                                         outx[j] * changesDecomposition[sumCount + j][i];
                                         }
                                         deltaX[sumCount + j] = outx[j];
@@ -783,11 +788,13 @@ namespace Elvovik.HSC.Gibbs8dll
                                     double minAlpha = 0.0;
                                     double maxAlpha = double.MaxValue;
 
-                                    // maxAlpha is the first point where a basis species reaches
-                                    // zero. moveRow remembers which row that is.
+                                    // maxAlpha is the first point where a basis species outside
+                                    // the reservoir reaches zero. moveRow remembers which row that
+                                    // is. Reservoir amounts are not moved by this step.
                                     for (int j = 0; j < m; j++)
                                     {
-                                        if (deltaX[indexBasisColumn[j]] < -EPS_DECOMPOSITION)
+                                        if (!constSpecie[indexBasisColumn[j]] &&
+                                            deltaX[indexBasisColumn[j]] < -EPS_DECOMPOSITION)
                                         {
                                             double eps = -result[indexBasisColumn[j]] /
                                                     deltaX[indexBasisColumn[j]];
@@ -814,7 +821,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                         iterationCount++;
                                         for (int j = 0; j < nm; j++)
                                         {
-                                            xx[j] = result[j] + deltaX[j] * middle;
+                                            xx[j] = constSpecie[j] ? result[j] : result[j] + deltaX[j] * middle;
                                         }
                                         normalizeX(xx, xx_sum);
                                         calcC(xx, xx_coeff);
@@ -836,7 +843,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                     bool isMoveBasis = false;
                                     for (int j = 0; j < nm; j++)
                                     {
-                                        double moveSpecie = result[j] + deltaX[j] * maxAlpha;
+                                        double moveSpecie = constSpecie[j] ? result[j] : result[j] + deltaX[j] * maxAlpha;
                                         isMoveInternal |=
                                                 Math.Abs((result[j] - moveSpecie) / result[j]) >
                                                 MINIMAL_RELATIVILY_MOVE;
@@ -935,7 +942,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                 var xx_sum = new double[nf + m];
                                 for (int j = 0; j < nm; j++)
                                 {
-                                    xx[j] = result[j] + deltaX[j];
+                                    xx[j] = constSpecie[j] ? result[j] : result[j] + deltaX[j];
                                 }
                                 normalizeX(xx, xx_sum);
                                 calcC(xx, xx_coeff);
@@ -954,7 +961,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                 {
                                     for (int j = 0; j < nm; j++)
                                     {
-                                        double moveSpecie = result[j] + deltaX[j];
+                                        double moveSpecie = constSpecie[j] ? result[j] : result[j] + deltaX[j];
                                         result[j] = moveSpecie;
                                     }
                                     changedResult1 = true;
@@ -1216,8 +1223,8 @@ namespace Elvovik.HSC.Gibbs8dll
             result = new double[n];
             for (int i = 0; i < n; i++)
                 result[i] = tx[i];
-            // Objective: −Σ x·(c + ln(x/phase total)). Phases with a total of at most 1e-10 and
-            // species at or below 1e-8 are skipped, which avoids log of zero.
+            // Objective: −Σ x·(cc + ln(x/phase total)), with cc = −c. Phases with a total of at most
+            // 1e-10 and species at or below 1e-8 are skipped, which avoids log of zero.
             func = 0;
             int index0 = 0;
             for (int i = 0; i < nf; i++)
@@ -1232,7 +1239,7 @@ namespace Elvovik.HSC.Gibbs8dll
                     {
                         if (result[j] > 1e-8)
                         {
-                            func -= result[j] * (c[j] + Math.Log(result[j] / sum));
+                            func -= result[j] * (cc[j] + Math.Log(result[j] / sum));
                         }
                     }
                 }

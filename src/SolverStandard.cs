@@ -86,6 +86,7 @@ namespace Elvovik.HSC.Gibbs8dll {
             temp -= result[arrEl[j]];
           }
         }
+        if (b[i] < 0) temp = -temp;
         if(temp > 0) {
           result[n + i] += temp;
         } else if(temp < 0) {

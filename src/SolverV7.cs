@@ -80,7 +80,7 @@ namespace Elvovik.HSC.Gibbs8dll
                 }
             }
             this.f = list.ToArray();
-            this.nf = f.Length;
+            this.nf = this.f.Length;
             this.debugMode = (caption != null);
             this.caption = caption;
             this.step = step;
@@ -128,7 +128,7 @@ namespace Elvovik.HSC.Gibbs8dll
                 }
             }
             this.f = list.ToArray();
-            this.nf = f.Length;
+            this.nf = this.f.Length;
             this.debugMode = (caption != null);
             this.caption = caption;
             this.step = step;
@@ -979,6 +979,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                         residual -= this.result[order[k]];
                                     }
                                 }
+                                if (this.b[row] < 0.0) residual = -residual;
                                 if (residual > 0.0)
                                 {
                                     this.result[this.n + row] += residual;
@@ -1284,9 +1285,8 @@ namespace Elvovik.HSC.Gibbs8dll
                     {
                         if (this.result[k] > 1E-08)
                         {
-                            // Since cc = −c, this is the negative of the minimized sum x·(cc + ln
-                            // x/total), with the sign matching c.
-                            this.func -= this.result[k] * (this.c[k] + Math.Log(this.result[k] / total));
+                            // The negative of the minimized sum x·(cc + ln x/total), with cc = −c.
+                            this.func -= this.result[k] * (this.cc[k] + Math.Log(this.result[k] / total));
                         }
                     }
                 }
