@@ -196,8 +196,8 @@ namespace Elvovik.HSC.Gibbs8dll
                             addLin = true;
                             indexFSet[j] = 3;
                             leftNonFixedSpeciesInPhase[indexPhase[j]]--;
-                            // Return value is ignored; such a specie may already be dependent and
-                            // is still marked 3.
+                            // A specie still at code 0 is independent of the basis, so it always
+                            // enters.
                             AddToBasis(j);
                             // Species that the new basis specie makes dependent get code 4.
                             AddLinearlyDependent(4);
