@@ -174,7 +174,7 @@ namespace Elvovik.HSC.Gibbs8dll
                 List<double> sorted = new List<double>();
                 for (int j = 0; j < n; j++)
                     sorted.Add(a[i, j] * result[j]);
-                sorted.Add(result[n + i]);
+                sorted.Add(b[i] < 0 ? -result[n + i] : result[n + i]);
                 // Terms are subtracted from largest to smallest to make the floating-point
                 // summation order deterministic.
                 sorted.Sort();

@@ -191,7 +191,7 @@ namespace Elvovik.HSC.Gibbs8dll
                 {
                     lst.Add(a[i, j]*result[j]);
                 }
-                lst.Add(result[n + i]);
+                lst.Add(b[i] < 0 ? -result[n + i] : result[n + i]);
 
                 // Terms are subtracted largest first to limit cancellation.
                 lst.Sort();

@@ -118,7 +118,7 @@ namespace Elvovik.HSC.Gibbs8dll {
             }
           }
         }
-        rowCalcData.Add(result[n + i]);
+        rowCalcData.Add(b[i] < 0 ? -result[n + i] : result[n + i]);
         rowCalcData.Sort();
         rowCalcData.Reverse();
         foreach (var value in rowCalcData) {

@@ -238,8 +238,6 @@ namespace Elvovik.HSC.Gibbs8dll
             }
             else
                 Log.fileName = null;
-
-            Log.fileName = "log.txt";
         }
 
         /// <summary>
@@ -664,10 +662,10 @@ namespace Elvovik.HSC.Gibbs8dll
                                                 rowMoving = i;
                                             }
                                         }
-                                        else if (changesDecomposition[j][i] > EPS_DECOMPOSITION)
+                                        else if (changesDecomposition[j][i] < -EPS_DECOMPOSITION)
                                         {
                                             double change = (MAX_VALUE - result[indexBasisColumn[i]]) /
-                                                    changesDecomposition[j][i];
+                                                    -changesDecomposition[j][i];
                                             if (changeSimplexMethod > change)
                                             {
                                                 changeSimplexMethod = change;
@@ -801,6 +799,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                             if (maxAlpha > eps)
                                             {
                                                 maxAlpha = eps;
+                                                movedValue = eps;
                                                 moveRow = j;
                                             }
                                         }

@@ -83,7 +83,7 @@ namespace Elvovik.HSC.Gibbs8dll {
           if ((arrEl[j]) < n) {
             temp -= a[i, arrEl[j]] * result[arrEl[j]];
           } else if ((n + i) == (arrEl[j])) {
-            temp -= result[arrEl[j]];
+            temp -= b[i] < 0 ? -result[arrEl[j]] : result[arrEl[j]];
           }
         }
         if (b[i] < 0) temp = -temp;

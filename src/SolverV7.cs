@@ -194,7 +194,6 @@ namespace Elvovik.HSC.Gibbs8dll
             {
                 Log.fileName = null;
             }
-            Log.fileName = "D:\\CSharp2010\\HSC8\\log.txt";
         }
         private void calcC(double[] x, double[] coeff)
         {
@@ -738,6 +737,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                             if (high > ratio)
                                             {
                                                 high = ratio;
+                                                bestHigh = ratio;
                                                 bestLeaving = row;
                                             }
                                         }
@@ -976,7 +976,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                     }
                                     else if (this.n + row == order[k])
                                     {
-                                        residual -= this.result[order[k]];
+                                        residual -= this.b[row] < 0.0 ? -this.result[order[k]] : this.result[order[k]];
                                     }
                                 }
                                 if (this.b[row] < 0.0) residual = -residual;
@@ -1246,8 +1246,12 @@ namespace Elvovik.HSC.Gibbs8dll
                             // A non-basic species in a present mixture is given its equilibrium
                             // fraction y against the rest of the phase: x = (S − x)·y/(1 − y). For
                             // example, a rest of 9 and y = 0.1 gives x = 1, so x/(rest + x) = 0.1.
-                            double amount = (this.result_sum[this.indexPhase[column]] - this.result[column]) * fraction / (1.0 - fraction);
-                            this.result[column] = amount;
+                            // A fraction of 1 has no such amount, and the species keeps its own.
+                            if (fraction < 1.0)
+                            {
+                                double amount = (this.result_sum[this.indexPhase[column]] - this.result[column]) * fraction / (1.0 - fraction);
+                                this.result[column] = amount;
+                            }
                         }
                     }
                 }
