@@ -210,8 +210,8 @@ namespace Elvovik.HSC.Gibbs8dll
         }
 
         /// <summary>
-        /// Only the indexes in the change list are updated. Results below 1e-300 in magnitude are
-        /// stored as exact zero.
+        /// Only the indexes in the change list are updated. Results below 1e-300 in magnitude, and
+        /// rounding below zero of any amount but an electron's, are stored as exact zero.
         /// </summary>
         protected sealed override void MakeMove(double t)
         {
@@ -220,7 +220,7 @@ namespace Elvovik.HSC.Gibbs8dll
             {
                 int index = arrChangesIndexes[i];
                 double res = solver.result[index] + deltaResult[index] * t;
-                if (Math.Abs(res) < 1e-300) res = 0;
+                if (Math.Abs(res) < 1e-300 || (res < 0 && !solverCE.IsSpecieElectron(index))) res = 0;
                 solver.result[index] = res;
             }
         }

@@ -263,7 +263,7 @@ namespace Elvovik.HSC.Gibbs8dll
 
         /// <summary>
         /// Applies the step only to changed indices, with the same snap to zero as in
-        /// CalculateVByT.
+        /// CalculateVByT; an amount other than an electron's that rounds below zero is zero too.
         /// </summary>
         protected sealed override void MakeMove(double t)
         {
@@ -273,7 +273,7 @@ namespace Elvovik.HSC.Gibbs8dll
             {
                 int i = arrChangesIndexes[ind];
                 double res = solver.result[i] + deltaResult[i] * t;
-                if (Math.Abs(res) < 1e-300) res = 0;
+                if (Math.Abs(res) < 1e-300 || (res < 0 && !solverCE.IsSpecieElectron(i))) res = 0;
 
                 solver.result[i] = res;
             }

@@ -61,5 +61,29 @@ namespace Elvovik.HSC.Gibbs8dll.Tests
                 Check.Balance(a, solver.Result, b);
             }
         }
+
+        [Fact]
+        public void MixturePhaseEmptiedByAStepStaysAtZero()
+        {
+            // Plain phases {0}, {1}, {2, 3}, {4}; the step that empties {2, 3} must not leave
+            // rounding negatives behind.
+            double[,] a = { { 2, 2, 1, 1, 1 }, { 0, -1, 1, 0, 0 } };
+            double[] b = Check.Totals(a, new[] { 0, 1.9, 0.81, 0, 0 }), c = { 7.51, 3.34, 3.79, 5.63, 1.22 };
+            int[] f = { 1, 1, 2, 1 };
+            bool[] invariant = new bool[4], metal = new bool[4];
+            double[] d = new double[4];
+            int[] water = { -1, -1, -1, -1 };
+            var solvers = new ISolver[]
+            {
+                new SolverCellEquilibrium(a, b, c, f, invariant, metal, d, water),
+                new SolverCellEquilibrium2(a, b, c, f, invariant, metal, d, water),
+            };
+            foreach (var solver in solvers)
+            {
+                Assert.True(solver.Solve());
+                Check.Amounts(new[] { 0, 1.09014, 0.000140206, 2.42958, 0 }, solver.Result, 1e-5);
+                Assert.Equal(17.3216, solver.ObjectiveFunction, 1e-4);
+            }
+        }
     }
 }
