@@ -273,8 +273,11 @@ namespace Elvovik.HSC.Gibbs8dll
                         if (isBasisColumn[firstSpecieIndex + 1] == -1)
                         {
                             // Solves cc + q + 2*D*zn = 0 for zn, then scales by the metal amount
-                            // to get the electron amount.
-                            result[firstSpecieIndex + 1] = (-q[firstSpecieIndex + 1] - cc[firstSpecieIndex + 1]) / 2 / metalPhaseD[j] * result[firstSpecieIndex];
+                            // to get the electron amount; as below, a change above 1e-5 rejects.
+                            double electron = (-q[firstSpecieIndex + 1] - cc[firstSpecieIndex + 1]) / 2 / metalPhaseD[j] * result[firstSpecieIndex];
+                            if (Math.Abs(electron - result[firstSpecieIndex + 1]) > 1e-5)
+                                return false;
+                            result[firstSpecieIndex + 1] = electron;
                         }
                     }
                     else if (indexH2O[j] != -1)

@@ -323,9 +323,14 @@ namespace Elvovik.HSC.Gibbs8dll
                         if (isBasisColumn[indexGroup + 1] == -1)
                         {
                             // Electron amount from zero derivative: (-sum - cc)/(2D) times the
-                            // metal amount.
-                            result[indexGroup + 1] = (-coeffSpecInPhase[indexGroup + 1] - cc[indexGroup + 1])/2/
-                                                     metalPhaseD[nfx]*result[indexGroup];
+                            // metal amount; as below, a change above 1e-5 rejects the result.
+                            double electron = (-coeffSpecInPhase[indexGroup + 1] - cc[indexGroup + 1])/2/
+                                              metalPhaseD[nfx]*result[indexGroup];
+                            if (Math.Abs(electron - result[indexGroup + 1]) > 1e-5)
+                            {
+                                return false;
+                            }
+                            result[indexGroup + 1] = electron;
                         }
                     }
                     else if (indexH2O[nfx] != -1)

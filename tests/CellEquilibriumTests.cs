@@ -63,6 +63,21 @@ namespace Elvovik.HSC.Gibbs8dll.Tests
         }
 
         [Fact]
+        public void ElectrodeLeftWithoutItsMetalIsNotReportedAsSolved()
+        {
+            // A, e- | B, e- (D = 10); elements A, B, charge. No A is given, so the electron that
+            // the closed form gives B would break the charge balance.
+            double[,] a = { { 1, 0, 0, 0 }, { 0, 0, 1, 0 }, { 0, -1, 0, -1 } };
+            double[] b = { 0, 1, 0 }, c = { 1, 3, 0, 1 };
+            int[] f = { 2, 2 };
+            bool[] invariant = { false, false }, metal = { true, true };
+            double[] d = { 10, 10 };
+            int[] water = { -1, -1 };
+            Assert.False(new SolverCellEquilibrium(a, b, c, f, invariant, metal, d, water).Solve());
+            Assert.False(new SolverCellEquilibrium2(a, b, c, f, invariant, metal, d, water).Solve());
+        }
+
+        [Fact]
         public void MixturePhaseEmptiedByAStepStaysAtZero()
         {
             // Plain phases {0}, {1}, {2, 3}, {4}; the step that empties {2, 3} must not leave
