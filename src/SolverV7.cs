@@ -41,7 +41,7 @@ namespace Elvovik.HSC.Gibbs8dll
         }
         public void LoadData(double[,] a, double[] b, double[] c, int[] f, bool[] isInvariantPhase)
         {
-            this.LoadDataDebug(a, b, c, f, isInvariantPhase, null, default(int));
+            this.LoadDataDebug(a, b, c, f, isInvariantPhase, null, 0);
         }
         public void LoadDataDebug(double[,] a, double[] b, double[] c, int[] f, bool[] isInvariantPhase, string caption, int step)
         {
@@ -90,7 +90,7 @@ namespace Elvovik.HSC.Gibbs8dll
         }
         public void LoadDataNew(ref double[,] a, ref double[] r, ref double[] c, ref int[] f, ref bool[] isInvariantPhase)
         {
-            this.LoadDataDebugNew(ref a, ref r, ref c, ref f, ref isInvariantPhase, null, default(int));
+            this.LoadDataDebugNew(ref a, ref r, ref c, ref f, ref isInvariantPhase, null, 0);
         }
         public void LoadDataDebugNew(ref double[,] a, ref double[] r, ref double[] c, ref int[] f, ref bool[] isInvariantPhase, string caption, int step)
         {
@@ -174,7 +174,7 @@ namespace Elvovik.HSC.Gibbs8dll
             {
                 this.indexPhase[this.n + row] = this.nf + row;
             }
-            this.cc = new double[this.n + this.m];
+            this.cc = new double[this.nm];
             for (int column = 0; column < this.n; column++)
             {
                 this.cc[column] = -this.c[column];
@@ -184,7 +184,7 @@ namespace Elvovik.HSC.Gibbs8dll
                 // Each artificial column gets a penalty of 1E+200 (MAX_COST). Any real species
                 // that can carry the same element balance therefore has a much lower cost, so the
                 // search drives the artificial amounts toward zero.
-                this.cc[this.n + row] = 1E+200;
+                this.cc[this.n + row] = MAX_COST;
             }
             if (this.caption != null)
             {
@@ -228,7 +228,7 @@ namespace Elvovik.HSC.Gibbs8dll
                 // Amounts are floored at 1E-300 (ZERO_VALUE) so that Math.Log and the divisions by
                 // x and by phase sums in calcC and the ratio tests never see zero or negative
                 // values.
-                x[i] = Math.Max(x[i], 1E-300);
+                x[i] = Math.Max(x[i], ZERO_VALUE);
             }
             for (int j = 0; j < this.nf + this.m; j++)
             {
@@ -250,8 +250,7 @@ namespace Elvovik.HSC.Gibbs8dll
         /// </summary>
         private void replaceBasis(int oldColumn, int newColumn)
         {
-            int column = newColumn;
-            double[] changes = this.changesDecomposition[column];
+            double[] changes = this.changesDecomposition[newColumn];
             int row = this.isBasisColumn[oldColumn];
             double pivot = changes[row];
             for (int i = 0; i < this.m; i++)
@@ -263,19 +262,17 @@ namespace Elvovik.HSC.Gibbs8dll
                 // Entries at or below EPS_DECOMPOSITION (1E-5) are treated as zero here and
                 // throughout Solve. A column with a tiny entry in the pivot row is therefore left
                 // unchanged.
-                if (j != column && Math.Abs(this.changesDecomposition[j][row]) > 1E-5)
+                if (j != newColumn && Math.Abs(this.changesDecomposition[j][row]) > EPS_DECOMPOSITION)
                 {
                     double factor = this.changesDecomposition[j][row];
                     for (int k = 0; k < this.m; k++)
                     {
-                        double delta = factor * changes[k];
-                        this.changesDecomposition[j][k] = this.changesDecomposition[j][k] - delta;
+                        this.changesDecomposition[j][k] -= factor * changes[k];
                     }
                     // The basic columns' own vector is −e_row, so after the elimination above the
                     // pivot-row entry must still be rescaled by the pivot. This subtraction does
                     // that for the leaving column's slot.
-                    double correction = factor / pivot;
-                    this.changesDecomposition[j][row] = this.changesDecomposition[j][row] - correction;
+                    this.changesDecomposition[j][row] -= factor / pivot;
                 }
             }
             for (int l = 0; l < this.m; l++)
@@ -286,8 +283,8 @@ namespace Elvovik.HSC.Gibbs8dll
             // Row↔column bookkeeping must stay consistent: isBasisColumn maps a column to its row
             // (−1 when non-basic), and indexBasisColumn maps a row back to its column.
             this.isBasisColumn[this.indexBasisColumn[row]] = -1;
-            this.isBasisColumn[column] = row;
-            this.indexBasisColumn[row] = column;
+            this.isBasisColumn[newColumn] = row;
+            this.indexBasisColumn[row] = newColumn;
         }
         /// <summary>
         /// Returns false when an element balance cannot be met, that is, when some artificial
@@ -344,13 +341,13 @@ namespace Elvovik.HSC.Gibbs8dll
             double[] freeSum = new double[this.nf + this.m];
             // minimalChange starts at 100 and is halved 46 times, down to about 100/2^46 ≈
             // 1.4e-12. It caps the relative change of any basic amount in one trial step.
-            double minimalChange = 100.0;
-            int countMinimalChange = 46;
+            double minimalChange = START_MINIMAL_CHANGE_BASIS;
+            int countMinimalChange = COUNT_MINIMAL_CHANGE_BASIS;
             while (true)
             {
                 // Hard cap of 3000 iterations (MAX_COUNT_ITERATION). After that the current point
                 // is used as is.
-                if (this.nIter >= 3000.0)
+                if (this.nIter >= MAX_COUNT_ITERATION)
                 {
                     break;
                 }
@@ -388,7 +385,7 @@ namespace Elvovik.HSC.Gibbs8dll
                             double reducedCost = coeff[column];
                             for (int row = 0; row < this.m; row++)
                             {
-                                if (Math.Abs(this.changesDecomposition[column][row]) > 1E-5)
+                                if (Math.Abs(this.changesDecomposition[column][row]) > EPS_DECOMPOSITION)
                                 {
                                     reducedCost += coeff[this.indexBasisColumn[row]] * this.changesDecomposition[column][row];
                                 }
@@ -407,7 +404,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                         // A basic amount already at the floor would have to go
                                         // negative, so the move is recorded as a zero-length pivot
                                         // (low = high = 0) that only swaps the basis.
-                                        if (this.changesDecomposition[column][row] < -1E-5 && this.result[this.indexBasisColumn[row]] <= 1E-300)
+                                        if (this.changesDecomposition[column][row] < -EPS_DECOMPOSITION && this.result[this.indexBasisColumn[row]] <= ZERO_VALUE)
                                         {
                                             bestReducedCost = -reducedCost;
                                             bestColumn = column;
@@ -432,14 +429,14 @@ namespace Elvovik.HSC.Gibbs8dll
                                     }
                                     // A non-basic column can only be decreased if it holds more
                                     // than the floor amount.
-                                    bool canMove = this.result[column] > 1E-300;
+                                    bool canMove = this.result[column] > ZERO_VALUE;
                                     if (!canMove)
                                     {
                                         continue;
                                     }
                                     for (int row = 0; row < this.m; row++)
                                     {
-                                        if (this.changesDecomposition[column][row] > 1E-5 && this.result[this.indexBasisColumn[row]] <= 1E-300)
+                                        if (this.changesDecomposition[column][row] > EPS_DECOMPOSITION && this.result[this.indexBasisColumn[row]] <= ZERO_VALUE)
                                         {
                                             bestReducedCost = reducedCost;
                                             bestColumn = column;
@@ -459,7 +456,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                 double[] phaseChange = new double[this.nf + this.m];
                                 for (int row = 0; row < this.m; row++)
                                 {
-                                    if (Math.Abs(this.changesDecomposition[column][row]) > 1E-5)
+                                    if (Math.Abs(this.changesDecomposition[column][row]) > EPS_DECOMPOSITION)
                                     {
                                         phaseChange[this.indexPhase[this.indexBasisColumn[row]]] += this.changesDecomposition[column][row];
                                     }
@@ -470,7 +467,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                 {
                                     int basisColumn = this.indexBasisColumn[row];
                                     int phase = this.indexPhase[basisColumn];
-                                    if (Math.Abs(this.changesDecomposition[column][row]) > 1E-5)
+                                    if (Math.Abs(this.changesDecomposition[column][row]) > EPS_DECOMPOSITION)
                                     {
                                         // The step is limited so no basic amount changes by more
                                         // than minimalChange times its current value. With
@@ -485,7 +482,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                     // direction: d(x/S) ∝ phaseChange·x − d·S. Limiting the step
                                     // keeps the fraction's relative change within minimalChange.
                                     double denominator = phaseChange[phase] * this.result[basisColumn];
-                                    if (Math.Abs(this.changesDecomposition[column][row]) > 1E-5)
+                                    if (Math.Abs(this.changesDecomposition[column][row]) > EPS_DECOMPOSITION)
                                     {
                                         denominator -= this.changesDecomposition[column][row] * this.result_sum[phase];
                                     }
@@ -507,7 +504,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                     double boundStep = double.MaxValue;
                                     for (int row = 0; row < this.m; row++)
                                     {
-                                        if (this.changesDecomposition[column][row] < -1E-5)
+                                        if (this.changesDecomposition[column][row] < -EPS_DECOMPOSITION)
                                         {
                                             double ratio = -this.result[this.indexBasisColumn[row]] / this.changesDecomposition[column][row];
                                             if (boundStep > ratio)
@@ -528,11 +525,11 @@ namespace Elvovik.HSC.Gibbs8dll
                                     for (int row = 0; row < this.m; row++)
                                     {
                                         double value = this.result[this.indexBasisColumn[row]];
-                                        if (Math.Abs(this.changesDecomposition[column][row]) > 1E-5)
+                                        if (Math.Abs(this.changesDecomposition[column][row]) > EPS_DECOMPOSITION)
                                         {
                                             value += maxStep * this.changesDecomposition[column][row];
                                         }
-                                        trialValues[row] = Math.Max(1E-300, value);
+                                        trialValues[row] = Math.Max(ZERO_VALUE, value);
                                     }
                                     for (int phase = 0; phase < this.nf + this.m; phase++)
                                     {
@@ -561,7 +558,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                     double derivative = trialCost[this.m];
                                     for (int row = 0; row < this.m; row++)
                                     {
-                                        if (Math.Abs(this.changesDecomposition[column][row]) > 1E-5)
+                                        if (Math.Abs(this.changesDecomposition[column][row]) > EPS_DECOMPOSITION)
                                         {
                                             derivative += trialCost[row] * this.changesDecomposition[column][row];
                                         }
@@ -592,7 +589,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                     double boundStep = this.result[column];
                                     for (int row = 0; row < this.m; row++)
                                     {
-                                        if (this.changesDecomposition[column][row] > 1E-5)
+                                        if (this.changesDecomposition[column][row] > EPS_DECOMPOSITION)
                                         {
                                             double ratio = this.result[this.indexBasisColumn[row]] / this.changesDecomposition[column][row];
                                             if (boundStep > ratio)
@@ -617,7 +614,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                     trialX[column] -= maxStep;
                                     for (int row = 0; row < this.m; row++)
                                     {
-                                        if (Math.Abs(this.changesDecomposition[column][row]) > 1E-5)
+                                        if (Math.Abs(this.changesDecomposition[column][row]) > EPS_DECOMPOSITION)
                                         {
                                             trialX[this.indexBasisColumn[row]] -= maxStep * this.changesDecomposition[column][row];
                                         }
@@ -636,7 +633,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                     double derivative = trialCost[this.m];
                                     for (int row = 0; row < this.m; row++)
                                     {
-                                        if (Math.Abs(this.changesDecomposition[column][row]) > 1E-5)
+                                        if (Math.Abs(this.changesDecomposition[column][row]) > EPS_DECOMPOSITION)
                                         {
                                             derivative += trialCost[row] * this.changesDecomposition[column][row];
                                         }
@@ -675,7 +672,7 @@ namespace Elvovik.HSC.Gibbs8dll
                             bool isEmpty = true;
                             for (int k = 0; k < count; k++)
                             {
-                                if (this.result[offset + k] > 1E-300)
+                                if (this.result[offset + k] > ZERO_VALUE)
                                 {
                                     isEmpty = false;
                                     break;
@@ -691,7 +688,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                     double potential = 0.0;
                                     for (int row = 0; row < this.m; row++)
                                     {
-                                        if (Math.Abs(this.changesDecomposition[column][row]) > 1E-5)
+                                        if (Math.Abs(this.changesDecomposition[column][row]) > EPS_DECOMPOSITION)
                                         {
                                             potential += coeff[this.indexBasisColumn[row]] * this.changesDecomposition[column][row];
                                         }
@@ -716,7 +713,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                     {
                                         for (int row = 0; row < this.m; row++)
                                         {
-                                            if (Math.Abs(this.changesDecomposition[offset + k][row]) > 1E-5)
+                                            if (Math.Abs(this.changesDecomposition[offset + k][row]) > EPS_DECOMPOSITION)
                                             {
                                                 // The phase is added in proportion to these
                                                 // fractions, with the basic variables compensating
@@ -731,7 +728,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                     double high = double.MaxValue;
                                     for (int row = 0; row < this.m; row++)
                                     {
-                                        if (direction[this.indexBasisColumn[row]] < -1E-5)
+                                        if (direction[this.indexBasisColumn[row]] < -EPS_DECOMPOSITION)
                                         {
                                             double ratio = -this.result[this.indexBasisColumn[row]] / direction[this.indexBasisColumn[row]];
                                             if (high > ratio)
@@ -745,21 +742,18 @@ namespace Elvovik.HSC.Gibbs8dll
                                     double[] trialX = new double[this.nm];
                                     double[] trialCoeff = new double[this.nm];
                                     double[] trialSum = new double[this.nf + this.m];
-                                    int searchSteps = 0;
                                     double middle;
                                     // Bisection on the sign of the directional derivative. It
                                     // stops when the midpoint can no longer be distinguished from
                                     // an endpoint in floating point.
                                     while (true)
                                     {
-                                        middle = 0.0;
                                         middle = (low + high) / 2.0;
                                         if (middle == low || middle == high)
                                         {
                                             break;
                                         }
-                                        searchSteps++;
-                                        for (int k = 0; k < this.nm; k++)
+                                                        for (int k = 0; k < this.nm; k++)
                                         {
                                             trialX[k] = this.result[k] + direction[k] * middle;
                                         }
@@ -779,17 +773,14 @@ namespace Elvovik.HSC.Gibbs8dll
                                             low = middle;
                                         }
                                     }
-                                    bool anyMoved = false;
                                     bool basisMoved = false;
                                     for (int k = 0; k < this.nm; k++)
                                     {
                                         double value = this.result[k] + direction[k] * high;
-                                        // "Moved" means a relative change above 1E-12
-                                        // (MINIMAL_RELATIVILY_MOVE).
-                                        anyMoved |= (Math.Abs((this.result[k] - value) / this.result[k]) > 1E-12);
+                                        // "Moved" means a relative change above MINIMAL_RELATIVILY_MOVE.
                                         if (this.isBasisColumn[k] >= 0)
                                         {
-                                            basisMoved |= (Math.Abs((this.result[k] - value) / this.result[k]) > 1E-12);
+                                            basisMoved |= (Math.Abs((this.result[k] - value) / this.result[k]) > MINIMAL_RELATIVILY_MOVE);
                                         }
                                         this.result[k] = value;
                                     }
@@ -829,7 +820,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                 bool canRemove = false;
                                 for (int k = 0; k < count; k++)
                                 {
-                                    if (this.result[offset + k] > 1E-300)
+                                    if (this.result[offset + k] > ZERO_VALUE)
                                     {
                                         canRemove = true;
                                         break;
@@ -856,7 +847,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                         double potential = 0.0;
                                         for (int row = 0; row < this.m; row++)
                                         {
-                                            if (Math.Abs(this.changesDecomposition[column][row]) > 1E-5)
+                                            if (Math.Abs(this.changesDecomposition[column][row]) > EPS_DECOMPOSITION)
                                             {
                                                 potential += coeff[this.indexBasisColumn[row]] * this.changesDecomposition[column][row];
                                             }
@@ -880,7 +871,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                     {
                                         for (int row = 0; row < this.m; row++)
                                         {
-                                            if (Math.Abs(this.changesDecomposition[offset + k][row]) > 1E-5)
+                                            if (Math.Abs(this.changesDecomposition[offset + k][row]) > EPS_DECOMPOSITION)
                                             {
                                                 direction[this.indexBasisColumn[row]] -= this.result[offset + k] * this.changesDecomposition[offset + k][row];
                                             }
@@ -918,8 +909,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                     {
                                         for (int k = 0; k < this.nm; k++)
                                         {
-                                            double value = this.result[k] + direction[k];
-                                            this.result[k] = value;
+                                            this.result[k] += direction[k];
                                         }
                                         moved = true;
                                     }
@@ -1002,7 +992,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                         }
                                         else
                                         {
-                                            for (int k = 0; k < this.n + this.m; k++)
+                                            for (int k = 0; k < this.nm; k++)
                                             {
                                                 if (k != this.n + row)
                                                 {
@@ -1017,7 +1007,7 @@ namespace Elvovik.HSC.Gibbs8dll
                         // All exclusions are cleared and the step cap is halved. After 47 rounds
                         // (46 down to −1) the loop ends.
                         Array.Clear(excluded, 0, this.nm);
-                        minimalChange /= 2.0;
+                        minimalChange /= DIV_MINIMAL_CHANGE_BASIS;
                         countMinimalChange--;
                         if (countMinimalChange < 0)
                         {
@@ -1035,7 +1025,7 @@ namespace Elvovik.HSC.Gibbs8dll
                     {
                         for (int row = 0; row < this.m; row++)
                         {
-                            if (Math.Abs(this.changesDecomposition[bestColumn][row]) > 1E-5)
+                            if (Math.Abs(this.changesDecomposition[bestColumn][row]) > EPS_DECOMPOSITION)
                             {
                                 direction[row] = this.changesDecomposition[bestColumn][row];
                             }
@@ -1047,7 +1037,7 @@ namespace Elvovik.HSC.Gibbs8dll
                     {
                         for (int row = 0; row < this.m; row++)
                         {
-                            if (Math.Abs(this.changesDecomposition[bestColumn][row]) > 1E-5)
+                            if (Math.Abs(this.changesDecomposition[bestColumn][row]) > EPS_DECOMPOSITION)
                             {
                                 direction[row] = -this.changesDecomposition[bestColumn][row];
                             }
@@ -1067,7 +1057,6 @@ namespace Elvovik.HSC.Gibbs8dll
                     }
                     double[] trialSum = new double[this.nf + this.m];
                     bool bisection = false;
-                    int searchSteps = 0;
                     double middle;
                     while (true)
                     {
@@ -1077,7 +1066,7 @@ namespace Elvovik.HSC.Gibbs8dll
                             // The first trial sits almost at high, so a step that is downhill all
                             // the way is accepted in one evaluation. The search switches to
                             // bisection once the slope turns positive.
-                            middle = (low + 99999.0 * high) / 100000.0;
+                            middle = (low + 99999.0 * high) / STEP_TO_CHECK_MAX_VALUES;
                             middle = Math.Min(middle, high);
                             if (middle == low || middle == high)
                             {
@@ -1092,11 +1081,10 @@ namespace Elvovik.HSC.Gibbs8dll
                                 break;
                             }
                         }
-                        searchSteps++;
                         for (int row = 0; row <= this.m; row++)
                         {
                             int basisColumn = this.indexBasisColumn[row];
-                            trialValues[row] = Math.Max(1E-300, this.result[basisColumn] + direction[row] * middle);
+                            trialValues[row] = Math.Max(ZERO_VALUE, this.result[basisColumn] + direction[row] * middle);
                         }
                         for (int k = 0; k < this.nf + this.m; k++)
                         {
@@ -1131,16 +1119,14 @@ namespace Elvovik.HSC.Gibbs8dll
                             low = middle;
                         }
                     }
-                    bool anyMoved = false;
                     bool basisMoved = false;
                     for (int row = 0; row <= this.m; row++)
                     {
                         int basisColumn = this.indexBasisColumn[row];
                         double value = this.result[basisColumn] + direction[row] * high;
-                        anyMoved |= (Math.Abs((this.result[basisColumn] - value) / this.result[basisColumn]) > 1E-12);
                         if (row < this.m)
                         {
-                            basisMoved |= (Math.Abs((this.result[basisColumn] - value) / this.result[basisColumn]) > 1E-12);
+                            basisMoved |= (Math.Abs((this.result[basisColumn] - value) / this.result[basisColumn]) > MINIMAL_RELATIVILY_MOVE);
                         }
                         this.result[basisColumn] = value;
                     }
@@ -1169,7 +1155,7 @@ namespace Elvovik.HSC.Gibbs8dll
                         double[] phaseChange = new double[this.nf + this.m];
                         for (int row = 0; row < this.m; row++)
                         {
-                            if (Math.Abs(this.changesDecomposition[bestColumn][row]) > 1E-5)
+                            if (Math.Abs(this.changesDecomposition[bestColumn][row]) > EPS_DECOMPOSITION)
                             {
                                 phaseChange[this.indexPhase[this.indexBasisColumn[row]]] += this.changesDecomposition[bestColumn][row];
                             }
@@ -1183,7 +1169,7 @@ namespace Elvovik.HSC.Gibbs8dll
                         double largestChange = Math.Abs(phaseChange[enteringPhase] / this.result_sum[enteringPhase] - 1.0 / this.result[bestColumn]);
                         for (int row = 0; row < this.m; row++)
                         {
-                            if (Math.Abs(this.changesDecomposition[bestColumn][row]) > 1E-5)
+                            if (Math.Abs(this.changesDecomposition[bestColumn][row]) > EPS_DECOMPOSITION)
                             {
                                 int basisColumn = this.indexBasisColumn[row];
                                 int phase = this.indexPhase[basisColumn];
@@ -1206,7 +1192,7 @@ namespace Elvovik.HSC.Gibbs8dll
             {
                 // An artificial amount above 1E-5 means the element balances cannot be satisfied
                 // by real species.
-                if (this.result[this.n + row] > 1E-5)
+                if (this.result[this.n + row] > EPS_ADDED_VARIABLE_AFTER_SOLVE)
                 {
                     return false;
                 }
@@ -1220,7 +1206,7 @@ namespace Elvovik.HSC.Gibbs8dll
                 bool isEmpty = true;
                 for (int k = 0; k < count; k++)
                 {
-                    if (this.result[start + k] > 1E-300)
+                    if (this.result[start + k] > ZERO_VALUE)
                     {
                         isEmpty = false;
                         break;
@@ -1236,7 +1222,7 @@ namespace Elvovik.HSC.Gibbs8dll
                             double potential = 0.0;
                             for (int row = 0; row < this.m; row++)
                             {
-                                if (Math.Abs(this.changesDecomposition[column][row]) > 1E-5)
+                                if (Math.Abs(this.changesDecomposition[column][row]) > EPS_DECOMPOSITION)
                                 {
                                     potential += coeff[this.indexBasisColumn[row]] * this.changesDecomposition[column][row];
                                 }
@@ -1249,8 +1235,7 @@ namespace Elvovik.HSC.Gibbs8dll
                             // A fraction of 1 has no such amount, and the species keeps its own.
                             if (fraction < 1.0)
                             {
-                                double amount = (this.result_sum[this.indexPhase[column]] - this.result[column]) * fraction / (1.0 - fraction);
-                                this.result[column] = amount;
+                                this.result[column] = (this.result_sum[this.indexPhase[column]] - this.result[column]) * fraction / (1.0 - fraction);
                             }
                         }
                     }
@@ -1259,7 +1244,7 @@ namespace Elvovik.HSC.Gibbs8dll
             }
             for (int k = 0; k < this.n; k++)
             {
-                if (this.result[k] <= 1E-300)
+                if (this.result[k] <= ZERO_VALUE)
                 {
                     this.result[k] = 0.0;
                 }
