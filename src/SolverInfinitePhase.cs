@@ -226,7 +226,7 @@ namespace Elvovik.HSC.Gibbs8dll
                 constSpecie[i] = indexPhase[i] == indexInfinitePhase;
 
             // coefficient of species
-            cc = new double[n + m];
+            cc = new double[nm];
             for (int i = 0; i < n; i++)
                 cc[i] = -c[i];
             for (int i = 0; i < m; i++)
@@ -279,39 +279,30 @@ namespace Elvovik.HSC.Gibbs8dll
         /// </summary>
         private void replaceBasis(int oldColumn, int newColumn)
         {
-            int placeOfNewColumn = newColumn;
-            double[] changesDecomposition_placeOfNewColumn =
-                    changesDecomposition[placeOfNewColumn];
+            double[] newColumnChanges = changesDecomposition[newColumn];
             int oldRowInTheOldColumn = isBasisColumn[oldColumn];
-            int oldRow = indexBasisColumn[oldRowInTheOldColumn];
-            double divNewColumn = changesDecomposition_placeOfNewColumn[oldRowInTheOldColumn];
+            double divNewColumn = newColumnChanges[oldRowInTheOldColumn];
             // Divides the entering column by its pivot entry first, because the updates below use
             // the scaled values.
             for (int i = 0; i < m; i++)
-                changesDecomposition_placeOfNewColumn[i] /= divNewColumn;
-            double value;
+                newColumnChanges[i] /= divNewColumn;
             for (int j = 0; j < nm; j++)
             {
-                if (j != placeOfNewColumn)
+                if (j != newColumn)
                     if (Math.Abs(changesDecomposition[j][oldRowInTheOldColumn]) > EPS_DECOMPOSITION)
                     {
                         double divColumn = changesDecomposition[j][oldRowInTheOldColumn];
                         for (int i = 0; i < m; i++)
-                        {
-                            value = divColumn * changesDecomposition_placeOfNewColumn[i];
-                            changesDecomposition[j][i] = changesDecomposition[j][i] - value;
-                        }
-                        value = divColumn / divNewColumn;
-                        changesDecomposition[j][oldRowInTheOldColumn] =
-                            changesDecomposition[j][oldRowInTheOldColumn] - value;
+                            changesDecomposition[j][i] -= divColumn * newColumnChanges[i];
+                        changesDecomposition[j][oldRowInTheOldColumn] -= divColumn / divNewColumn;
                     }
             }
             for (int i = 0; i < m; i++)
-                changesDecomposition_placeOfNewColumn[i] = 0;
-            changesDecomposition_placeOfNewColumn[oldRowInTheOldColumn] = -1;
+                newColumnChanges[i] = 0;
+            newColumnChanges[oldRowInTheOldColumn] = -1;
             isBasisColumn[indexBasisColumn[oldRowInTheOldColumn]] = -1;
-            isBasisColumn[placeOfNewColumn] = oldRowInTheOldColumn;
-            indexBasisColumn[oldRowInTheOldColumn] = placeOfNewColumn;
+            isBasisColumn[newColumn] = oldRowInTheOldColumn;
+            indexBasisColumn[oldRowInTheOldColumn] = newColumn;
 
         }
 
@@ -424,7 +415,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                 {
                                     continue;
                                 }
-                                bool isNoZero = result[j] < MAX_VALUE;
+                                bool canMove = result[j] < MAX_VALUE;
                                 for (int i = 0; i < m; i++)
                                 {
                                     if (changesDecomposition[j][i] < -EPS_DECOMPOSITION)
@@ -440,18 +431,18 @@ namespace Elvovik.HSC.Gibbs8dll
                                             changeBasis = 0;
                                             movedValue = 0;
                                             moveRow = i;
-                                            isNoZero = false;
+                                            canMove = false;
                                             break;
                                         }
                                     }
                                     else if (changesDecomposition[j][i] > EPS_DECOMPOSITION)
                                         if (result[indexBasisColumn[i]] >= MAX_VALUE)
                                         {
-                                            isNoZero = false;
+                                            canMove = false;
                                             break;
                                         }
                                 }
-                                if (!isNoZero)
+                                if (!canMove)
                                 {
                                     continue;
                                 }
@@ -476,8 +467,8 @@ namespace Elvovik.HSC.Gibbs8dll
                                     continue;
                                 }
                                 // A species already at the floor cannot be decreased.
-                                bool isPositive1 = result[j] > ZERO_VALUE;
-                                if (!isPositive1)
+                                bool canMove = result[j] > ZERO_VALUE;
+                                if (!canMove)
                                 {
                                     continue;
                                 }
@@ -493,18 +484,18 @@ namespace Elvovik.HSC.Gibbs8dll
                                             changeBasis = 0;
                                             movedValue = 0;
                                             moveRow = i;
-                                            isPositive1 = false;
+                                            canMove = false;
                                             break;
                                         }
                                     }
                                     else if (changesDecomposition[j][i] < -EPS_DECOMPOSITION)
                                         if (result[indexBasisColumn[i]] >= MAX_VALUE)
                                         {
-                                            isPositive1 = false;
+                                            canMove = false;
                                             break;
                                         }
                                 }
-                                if (!isPositive1)
+                                if (!canMove)
                                 {
                                     continue;
                                 }
@@ -726,22 +717,22 @@ namespace Elvovik.HSC.Gibbs8dll
                 // then is the trust region shrunk.
                 if (changedColumn == -1)
                 {
-                    bool changedResult1 = false;
+                    bool changedResult = false;
                     int sumCount = 0;
                     for (int k = 0; k < nf; k++)
                     {
                         int count = f[k];
                         if (count > 1)
                         {
-                            bool deleteK = true;
-                            if (k == indexInfinitePhase) deleteK = false;
+                            bool canAdd = true;
+                            if (k == indexInfinitePhase) canAdd = false;
                             for (int j = 0; j < count; j++)
                                 if (result[sumCount + j] > ZERO_VALUE)
                                 {
-                                    deleteK = false;
+                                    canAdd = false;
                                     break;
                                 }
-                            if (deleteK)
+                            if (canAdd)
                             {
                                 double value = 0;
                                 var outx = new double[count];
@@ -808,16 +799,12 @@ namespace Elvovik.HSC.Gibbs8dll
                                     var xx_coeff = new double[nm];
                                     double[] xx_sum = new double[nf + m];
 
-                                    int iterationCount = 0;
-
                                     // Bisection on the sign of the directional derivative, until
                                     // the interval cannot shrink further in double precision.
                                     while (true)
                                     {
-                                        double middle = 0;
-                                        middle = (minAlpha + maxAlpha) / 2.0;
+                                        double middle = (minAlpha + maxAlpha) / 2.0;
                                         if (middle == minAlpha || middle == maxAlpha) break;
-                                        iterationCount++;
                                         for (int j = 0; j < nm; j++)
                                         {
                                             xx[j] = constSpecie[j] ? result[j] : result[j] + deltaX[j] * middle;
@@ -838,14 +825,10 @@ namespace Elvovik.HSC.Gibbs8dll
                                             minAlpha = middle;
                                         }
                                     }
-                                    bool isMoveInternal = false;
                                     bool isMoveBasis = false;
                                     for (int j = 0; j < nm; j++)
                                     {
                                         double moveSpecie = constSpecie[j] ? result[j] : result[j] + deltaX[j] * maxAlpha;
-                                        isMoveInternal |=
-                                                Math.Abs((result[j] - moveSpecie) / result[j]) >
-                                                MINIMAL_RELATIVILY_MOVE;
                                         if (isBasisColumn[j] >= 0)
                                             isMoveBasis |=
                                             Math.Abs((result[j] - moveSpecie) / result[j]) >
@@ -864,14 +847,14 @@ namespace Elvovik.HSC.Gibbs8dll
                                         replaceBasis(indexBasisColumn[moveRow],
                                                 sumCount + newRow);
                                     }
-                                    if (isMoveBasis) changedResult1 = true;
+                                    if (isMoveBasis) changedResult = true;
                                 }
                             }
                         }
-                        if (changedResult1) break;
+                        if (changedResult) break;
                         sumCount += count;
                     }
-                    if (changedResult1) continue;
+                    if (changedResult) continue;
                     sumCount = 0;
                     for (int k = 0; k < nf; k++)
                     {
@@ -881,24 +864,24 @@ namespace Elvovik.HSC.Gibbs8dll
                             // Second pass: a present mixed phase with no species in the basis is
                             // tested for removal. It is removed if its predicted fractions sum to
                             // less than 1.
-                            bool deleteK = false;
+                            bool canRemove = false;
                             for (int j = 0; j < count; j++)
                                 if (result[sumCount + j] > ZERO_VALUE)
                                 {
-                                    deleteK = true;
+                                    canRemove = true;
                                     break;
                                 }
-                            if (k == indexInfinitePhase) deleteK = false;
-                            if (deleteK)
+                            if (k == indexInfinitePhase) canRemove = false;
+                            if (canRemove)
                             {
                                 for (int j = 0; j < count; j++)
                                     if (isBasisColumn[sumCount + j] >= 0)
                                     {
-                                        deleteK = false;
+                                        canRemove = false;
                                         break;
                                     }
                             }
-                            if (deleteK)
+                            if (canRemove)
                             {
                                 double x_sum = 0;
                                 var outx = new double[count];
@@ -919,9 +902,9 @@ namespace Elvovik.HSC.Gibbs8dll
                                         break;
                                     }
                                 }
-                                deleteK = x_sum < 1.0;
+                                canRemove = x_sum < 1.0;
                             }
-                            if (deleteK)
+                            if (canRemove)
                             {
                                 nIter++;
                                 var deltaX = new double[nm];
@@ -960,17 +943,16 @@ namespace Elvovik.HSC.Gibbs8dll
                                 {
                                     for (int j = 0; j < nm; j++)
                                     {
-                                        double moveSpecie = constSpecie[j] ? result[j] : result[j] + deltaX[j];
-                                        result[j] = moveSpecie;
+                                        result[j] = constSpecie[j] ? result[j] : result[j] + deltaX[j];
                                     }
-                                    changedResult1 = true;
+                                    changedResult = true;
                                 }
                             }
                         }
-                        if (changedResult1) break;
+                        if (changedResult) break;
                         sumCount += count;
                     }
-                    if (changedResult1) continue;
+                    if (changedResult) continue;
                     // Nothing changed: halve the trust region and clear the ignore list. When
                     // countMinimalChange goes negative, the outer loop ends.
                     Array.Clear(ignoreSpecies, 0, nm);
@@ -1037,7 +1019,6 @@ namespace Elvovik.HSC.Gibbs8dll
                         y_new[indexPhase[i]] += result[i];
                 double[] y2_new = new double[nf + m];
                 bool found = false;
-                int countSearch = 0;
                 double alpha = 0;
                 while (true)
                 {
@@ -1056,7 +1037,6 @@ namespace Elvovik.HSC.Gibbs8dll
                         alpha = (minChange + maxChange) / 2.0;
                         if (alpha == minChange || alpha == maxChange) break;
                     }
-                    countSearch++;
                     for (int i = 0; i <= m; i++)
                     {
                         int index = indexBasisColumn[i];
@@ -1089,23 +1069,19 @@ namespace Elvovik.HSC.Gibbs8dll
                 }
 
                 bool isMoveBasisXAlpha = false;
-                bool isMoveInternalXAlpha = false;
                 for (int i = 0; i <= m; i++)
                 {
                     int index = indexBasisColumn[i];
                     double bb = result[index] + changesColumn_changedColumn[i] * maxChange;
-                    isMoveBasisXAlpha |=
-                            Math.Abs((result[index] - bb) / result[index]) >
-                                    MINIMAL_RELATIVILY_MOVE;
                     if (i < m)
-                        isMoveInternalXAlpha |=
+                        isMoveBasisXAlpha |=
                             Math.Abs((result[index] - bb) / result[index]) >
                                     MINIMAL_RELATIVILY_MOVE;
                     result[index] = bb;
                 }
                 // If no basis amount moved noticeably, the column is ignored until the list is
                 // cleared. Otherwise the list is cleared only once the trust region is exhausted.
-                if (!isMoveInternalXAlpha)
+                if (!isMoveBasisXAlpha)
                     ignoreSpecies[changedColumn] = true;
                 else if (countMinimalChange == 0)
                         Array.Clear(ignoreSpecies, 0, nm);
@@ -1127,7 +1103,7 @@ namespace Elvovik.HSC.Gibbs8dll
                     double[] sum_new = new double[nf + m];
                     for (int i = 0; i < m; i++)
                     {
-                        if (Math.Abs(changesDecomposition[changedColumn][i]) > 1e-5)
+                        if (Math.Abs(changesDecomposition[changedColumn][i]) > EPS_DECOMPOSITION)
                             sum_new[indexPhase[indexBasisColumn[i]]] +=
                                     changesDecomposition[changedColumn][i];
                     }
@@ -1139,7 +1115,7 @@ namespace Elvovik.HSC.Gibbs8dll
                             - 1.0 / result[changedColumn]);
                     for (int i = 0; i < m; i++)
                     {
-                        if (Math.Abs(changesDecomposition[changedColumn][i]) > 1e-5)
+                        if (Math.Abs(changesDecomposition[changedColumn][i]) > EPS_DECOMPOSITION)
                         {
                             int index = indexBasisColumn[i];
                             int phase = indexPhase[index];
@@ -1173,14 +1149,14 @@ namespace Elvovik.HSC.Gibbs8dll
             for (int k = 0; k < nf; k++)
             {
                 int count = f[k];
-                bool deleteK = true;
+                bool isEmpty = true;
                 for (int j = 0; j < count; j++)
                     if (result[sum2 + j] > ZERO_VALUE)
                     {
-                        deleteK = false;
+                        isEmpty = false;
                         break;
                     }
-                if (!deleteK && count > 1 && k != indexInfinitePhase)
+                if (!isEmpty && count > 1 && k != indexInfinitePhase)
                 {
                     for (int j = 0; j < count; j++)
                     {
@@ -1202,8 +1178,7 @@ namespace Elvovik.HSC.Gibbs8dll
                             if (!(value2 <= 0) && !(value2 >= 1))
                             {
                                 value2 = Math.Min(1, Math.Max(0, value2));
-                                double value3 = (result_sum[indexPhase[t]] - result[t]) * value2 / (1 - value2);
-                                result[t] = value3;
+                                result[t] = (result_sum[indexPhase[t]] - result[t]) * value2 / (1 - value2);
                             }
                         }
                     }
