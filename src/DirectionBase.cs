@@ -170,10 +170,9 @@ namespace Elvovik.HSC.Gibbs8dll
             this.solver = solver;
             this.deltaResult = new double[solver.nm];
             this.deltaResultBest = new double[solver.nm];
-            // Phase arrays hold nf + m entries, which must cover the nfm range cleared and summed
-            // elsewhere.
-            this.deltaResultPhase = new double[solver.nf + solver.m];
-            this.deltaResultPhaseBest = new double[solver.nf + solver.m];
+            // Phase arrays hold nfm entries, the range cleared and summed elsewhere.
+            this.deltaResultPhase = new double[solver.nfm];
+            this.deltaResultPhaseBest = new double[solver.nfm];
             this.arrChangesIndexes = new int[solver.nm];
             this.arrChangesIndexesBest = new int[solver.nm];
         }
@@ -256,7 +255,7 @@ namespace Elvovik.HSC.Gibbs8dll
                 {
                     // Probes start close to right, 99999 parts in 100000, since the minimum tends
                     // to lie near the bound; this is tried until a probe overshoots.
-                    middle = (left + 99999 * right) / 100000;
+                    middle = (left + 99999 * right) / SolverBase.STEP_TO_CHECK_MAX_VALUES;
                     middle = Math.Min(middle, right);
                     // When the skewed point no longer differs from an end, plain halving takes
                     // over.

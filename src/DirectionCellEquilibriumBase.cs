@@ -63,8 +63,8 @@ namespace Elvovik.HSC.Gibbs8dll
                     // stands in for it, so the limit is near zero instead of a division by zero.
                     if (solver.result[index] == 0.0 || solver.result[index + 1] == 0.0)
                     {
-                        if (deltaResult[index] != 0.0) minT = Math.Min(minT, Math.Abs(1e-300 / deltaResult[index]));
-                        if (deltaResult[index + 1] != 0.0) minT = Math.Min(minT, Math.Abs(1e-300 / deltaResult[index + 1]));
+                        if (deltaResult[index] != 0.0) minT = Math.Min(minT, Math.Abs(SolverBase.ZERO_VALUE / deltaResult[index]));
+                        if (deltaResult[index + 1] != 0.0) minT = Math.Min(minT, Math.Abs(SolverBase.ZERO_VALUE / deltaResult[index + 1]));
                     }
                     else if (solver.minimalChangeBasis < 1.0)
                     {
@@ -79,7 +79,7 @@ namespace Elvovik.HSC.Gibbs8dll
                     int index = solverCE.indexH2O[i];
                     if (solver.result[index] == 0.0)
                     {
-                        if (deltaResult[index] != 0.0) minT = Math.Min(minT, Math.Abs(1e-300 / deltaResult[index]));
+                        if (deltaResult[index] != 0.0) minT = Math.Min(minT, Math.Abs(SolverBase.ZERO_VALUE / deltaResult[index]));
                     }
                     else
                     {
@@ -94,7 +94,7 @@ namespace Elvovik.HSC.Gibbs8dll
                     if (deltaResultPhase[i] != 0.0)
                     {
                         if (solverCE.resultPhase[i] == 0.0)
-                            minT = Math.Min(minT, Math.Abs(solver.minimalChangeBasis * 1e-300 / deltaResultPhase[i]));
+                            minT = Math.Min(minT, Math.Abs(solver.minimalChangeBasis * SolverBase.ZERO_VALUE / deltaResultPhase[i]));
                         else
                             minT = Math.Min(minT, Math.Abs(solver.minimalChangeBasis * solverCE.resultPhase[i] / deltaResultPhase[i]));
                     }
@@ -128,7 +128,7 @@ namespace Elvovik.HSC.Gibbs8dll
                 double res = solver.result[i] + deltaResult[i] * t;
                 // Values within 1e-300 of zero are snapped to exactly zero, so the zero branches
                 // below and the log guards behave the same way as in MakeMove.
-                if (Math.Abs(res) < 1e-300) res = 0;
+                if (Math.Abs(res) < SolverBase.ZERO_VALUE) res = 0;
                 result[i] = res;
                 if (solver.indexPhase[i] < solver.nf)
                     resultPhase[solver.indexPhase[i]] += res;
@@ -144,7 +144,7 @@ namespace Elvovik.HSC.Gibbs8dll
                     int index = solver.firstSpecieInPhase[indexPhase];
                     // Electron-to-metal ratio. When the metal amount is below 1e-300, 1e-300 is
                     // used as the divisor to avoid dividing by zero.
-                    double zn = result[index] < 1e-300 ? result[index + 1] / 1e-300 : result[index + 1] / result[index];
+                    double zn = result[index] < SolverBase.ZERO_VALUE ? result[index + 1] / SolverBase.ZERO_VALUE : result[index + 1] / result[index];
                     if (solver.firstSpecieInPhase[indexPhase] == i)
                         resultCoeff += -(solverCE.metalPhaseD[indexPhase] * zn * zn);
                     else
@@ -155,12 +155,12 @@ namespace Elvovik.HSC.Gibbs8dll
                     int indexH2O = solverCE.indexH2O[indexPhase];
                     if (i == indexH2O)
                     {
-                        if (resultPhase[indexPhase] >= 1e-300)
+                        if (resultPhase[indexPhase] >= SolverBase.ZERO_VALUE)
                         {
-                            if (result[i] < 1e-300)
+                            if (result[i] < SolverBase.ZERO_VALUE)
                             {
-                                resultCoeff += Math.Log(1e-300 / resultPhase[indexPhase]);
-                                resultCoeff -= sqr(resultPhase[indexPhase] - 1e-300) / resultPhase[indexPhase] / 1e-300;
+                                resultCoeff += Math.Log(SolverBase.ZERO_VALUE / resultPhase[indexPhase]);
+                                resultCoeff -= sqr(resultPhase[indexPhase] - SolverBase.ZERO_VALUE) / resultPhase[indexPhase] / SolverBase.ZERO_VALUE;
                             }
                             else
                             {
@@ -173,17 +173,17 @@ namespace Elvovik.HSC.Gibbs8dll
                     {
                         // Solutes carry an extra +1 term, matching the cc + 1 in CalcResultCoeff.
                         resultCoeff++;
-                        if (resultPhase[indexPhase] >= 1e-300)
+                        if (resultPhase[indexPhase] >= SolverBase.ZERO_VALUE)
                         {
-                            if (result[indexH2O] < 1e-300)
+                            if (result[indexH2O] < SolverBase.ZERO_VALUE)
                             {
-                                resultCoeff -= 1e-300 / resultPhase[indexPhase];
-                                if (result[i] >= 1e-300) resultCoeff += Math.Log(result[i] / 1e-300);
+                                resultCoeff -= SolverBase.ZERO_VALUE / resultPhase[indexPhase];
+                                if (result[i] >= SolverBase.ZERO_VALUE) resultCoeff += Math.Log(result[i] / SolverBase.ZERO_VALUE);
                             }
                             else
                             {
                                 resultCoeff -= result[indexH2O] / resultPhase[indexPhase];
-                                if (result[i] < 1e-300) resultCoeff += Math.Log(1e-300 / result[indexH2O]);
+                                if (result[i] < SolverBase.ZERO_VALUE) resultCoeff += Math.Log(SolverBase.ZERO_VALUE / result[indexH2O]);
                                 else resultCoeff += Math.Log(result[i] / result[indexH2O]);
                             }
                         }
@@ -192,7 +192,7 @@ namespace Elvovik.HSC.Gibbs8dll
                 else if (solver.isBigPhase[indexPhase] && resultPhase[indexPhase] > 0)
                 {
                     if (result[i] == 0)
-                        resultCoeff += Math.Log(1e-300 / resultPhase[indexPhase]);
+                        resultCoeff += Math.Log(SolverBase.ZERO_VALUE / resultPhase[indexPhase]);
                     else
                         resultCoeff += Math.Log(result[i] / resultPhase[indexPhase]);
                 }
@@ -220,7 +220,7 @@ namespace Elvovik.HSC.Gibbs8dll
             {
                 int index = arrChangesIndexes[i];
                 double res = solver.result[index] + deltaResult[index] * t;
-                if (Math.Abs(res) < 1e-300 || (res < 0 && !solverCE.IsSpecieElectron(index))) res = 0;
+                if (Math.Abs(res) < SolverBase.ZERO_VALUE || (res < 0 && !solverCE.IsSpecieElectron(index))) res = 0;
                 solver.result[index] = res;
             }
         }

@@ -67,12 +67,12 @@ namespace Elvovik.HSC.Gibbs8dll
                     {
                         if (deltaResult[indexGroupFirst] != 0)
                         {
-                            res = Math.Min(res, Math.Abs(1e-300 / deltaResult[indexGroupFirst]));
+                            res = Math.Min(res, Math.Abs(SolverBase.ZERO_VALUE / deltaResult[indexGroupFirst]));
                         }
 
                         if (deltaResult[indexGroupFirst + 1] != 0)
                         {
-                            res = Math.Min(res, Math.Abs(1e-300 / deltaResult[indexGroupFirst + 1]));
+                            res = Math.Min(res, Math.Abs(SolverBase.ZERO_VALUE / deltaResult[indexGroupFirst + 1]));
                         }
                         continue;
                     }
@@ -100,7 +100,7 @@ namespace Elvovik.HSC.Gibbs8dll
                     {
                         if (deltaResult[indexGroupFirstH2O] != 0)
                         {
-                            res = Math.Min(res, Math.Abs(1e-300 / deltaResult[indexGroupFirstH2O]));
+                            res = Math.Min(res, Math.Abs(SolverBase.ZERO_VALUE / deltaResult[indexGroupFirstH2O]));
                         }
 
                     }
@@ -119,7 +119,7 @@ namespace Elvovik.HSC.Gibbs8dll
                         if (solverCE.resultPhase[i] == 0)
                         {
                             res = Math.Min(res, Math.Abs(
-                                solver.minimalChangeBasis * 1e-300 / deltaResultPhase[i]));
+                                solver.minimalChangeBasis * SolverBase.ZERO_VALUE / deltaResultPhase[i]));
                         }
                         else
                         {
@@ -160,7 +160,7 @@ namespace Elvovik.HSC.Gibbs8dll
             {
                 double res = solver.result[i] + deltaResult[i] * t;
                 // Tiny values are snapped to zero so the log branches below take their zero paths.
-                if (Math.Abs(res) < 1e-300) res = 0;
+                if (Math.Abs(res) < SolverBase.ZERO_VALUE) res = 0;
                 tmp_result[i] = res;
 
                 // Indices whose phase is nf or higher (slacks) are not summed into phase totals.
@@ -182,8 +182,8 @@ namespace Elvovik.HSC.Gibbs8dll
                 {
                     int iFirst = solver.firstSpecieInPhase[nfInd];
                     // Electron to metal ratio; an empty metal divides by 1e-300 in place of zero.
-                    double v = tmp_result[iFirst] < 1e-300
-                                   ? tmp_result[iFirst + 1] / 1e-300
+                    double v = tmp_result[iFirst] < SolverBase.ZERO_VALUE
+                                   ? tmp_result[iFirst + 1] / SolverBase.ZERO_VALUE
                                    : tmp_result[iFirst + 1] / tmp_result[iFirst];
                     if (solver.firstSpecieInPhase[nfInd] == i)
                     {
@@ -200,11 +200,11 @@ namespace Elvovik.HSC.Gibbs8dll
                     if (i == iFirstH2O)
                     {
                         // An empty phase adds no log term.
-                        if (tmp_resultPhase[nfInd] >= 1e-300)
+                        if (tmp_resultPhase[nfInd] >= SolverBase.ZERO_VALUE)
                         {
-                            if (tmp_result[i] < 1e-300)
+                            if (tmp_result[i] < SolverBase.ZERO_VALUE)
                             {
-                                coeff += Math.Log(1e-300 / tmp_resultPhase[nfInd]);
+                                coeff += Math.Log(SolverBase.ZERO_VALUE / tmp_resultPhase[nfInd]);
                             }
                             else
                             {
@@ -214,20 +214,20 @@ namespace Elvovik.HSC.Gibbs8dll
                     }
                     else
                     {
-                        if (tmp_resultPhase[nfInd] >= 1e-300)
+                        if (tmp_resultPhase[nfInd] >= SolverBase.ZERO_VALUE)
                         {
-                            if (tmp_result[iFirstH2O] < 1e-300)
+                            if (tmp_result[iFirstH2O] < SolverBase.ZERO_VALUE)
                             {
-                                if (tmp_result[i] >= 1e-300)
+                                if (tmp_result[i] >= SolverBase.ZERO_VALUE)
                                 {
-                                    coeff += Math.Log(tmp_result[i] / 1e-300);
+                                    coeff += Math.Log(tmp_result[i] / SolverBase.ZERO_VALUE);
                                 }
                             }
                             else
                             {
-                                if (tmp_result[i] < 1e-300)
+                                if (tmp_result[i] < SolverBase.ZERO_VALUE)
                                 {
-                                    coeff += Math.Log(1e-300 / tmp_result[iFirstH2O]);
+                                    coeff += Math.Log(SolverBase.ZERO_VALUE / tmp_result[iFirstH2O]);
                                 }
                                 else
                                 {
@@ -241,7 +241,7 @@ namespace Elvovik.HSC.Gibbs8dll
                 {
                     if (tmp_result[i] == 0)
                     {
-                        coeff += Math.Log(1e-300 / tmp_resultPhase[nfInd]);
+                        coeff += Math.Log(SolverBase.ZERO_VALUE / tmp_resultPhase[nfInd]);
                     }
                     else
                     {
@@ -273,7 +273,7 @@ namespace Elvovik.HSC.Gibbs8dll
             {
                 int i = arrChangesIndexes[ind];
                 double res = solver.result[i] + deltaResult[i] * t;
-                if (Math.Abs(res) < 1e-300 || (res < 0 && !solverCE.IsSpecieElectron(i))) res = 0;
+                if (Math.Abs(res) < SolverBase.ZERO_VALUE || (res < 0 && !solverCE.IsSpecieElectron(i))) res = 0;
 
                 solver.result[i] = res;
             }

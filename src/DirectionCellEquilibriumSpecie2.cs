@@ -135,7 +135,7 @@ namespace Elvovik.HSC.Gibbs8dll
         protected double CalculateSpeedChangeCoeff(int indexSpecie)
         {
             int nfx = solver.indexPhase[indexSpecie];
-            if (solver.result[indexSpecie] <= 1e-300)
+            if (solver.result[indexSpecie] <= SolverBase.ZERO_VALUE)
             {
                 return double.MaxValue;
             }

@@ -19,8 +19,8 @@ namespace Elvovik.HSC.Gibbs8dll
         protected sealed override void CalculateMaxT()
         {
             indexMoveOut = -1;
-            // 1e+100 stands for an unbounded step; MakeMove tests this exact value.
-            maxT = 1e+100;
+            // UNLIMITED_RESULT stands for an unbounded step; MakeMove tests this exact value.
+            maxT = SolverFixedActivity.UNLIMITED_RESULT;
             for (int i = 0; i < countChangesIndexes; i++)
             {
                 int index = arrChangesIndexes[i];
@@ -83,7 +83,7 @@ namespace Elvovik.HSC.Gibbs8dll
                 if (!solverFA.IsSpecieFixedActivity(i))
                 {
                     double res = solver.result[i] + deltaResult[i] * t;
-                    if (res < 1e-300) res = 0;
+                    if (res < SolverBase.ZERO_VALUE) res = 0;
                     result[i] = res;
                     if (solver.indexPhase[i] < solver.nf)
                         resultPhase[solver.indexPhase[i]] += res;
@@ -102,7 +102,7 @@ namespace Elvovik.HSC.Gibbs8dll
                     else if (resultPhase[indexPhase] == 0)
                         resultCoeff += Math.Log(solverFA.leftActivityInPhase[indexPhase]);
                     else if (result[i] == 0)
-                        resultCoeff += Math.Log(1e-300 * solverFA.leftActivityInPhase[indexPhase] / resultPhase[indexPhase]);
+                        resultCoeff += Math.Log(SolverBase.ZERO_VALUE * solverFA.leftActivityInPhase[indexPhase] / resultPhase[indexPhase]);
                     else
                         resultCoeff += Math.Log(result[i] * solverFA.leftActivityInPhase[indexPhase] / resultPhase[indexPhase]);
                 }
@@ -123,7 +123,7 @@ namespace Elvovik.HSC.Gibbs8dll
             Log.AddLogDetails(sb => { sb.Append("make move ").Append(this); });
             // For an unbounded step the changed species are flagged as unlimited and the results
             // are left unchanged.
-            if (t == 1e+100)
+            if (t == SolverFixedActivity.UNLIMITED_RESULT)
             {
                 for (int i = 0; i < countChangesIndexes; i++)
                 {
@@ -139,7 +139,7 @@ namespace Elvovik.HSC.Gibbs8dll
                 if (!solverFA.IsSpecieFixedActivity(j))
                 {
                     double v = solver.result[j] + deltaResult[j] * t;
-                    if (v < 1e-300) v = 0;
+                    if (v < SolverBase.ZERO_VALUE) v = 0;
                     solver.result[j] = v;
                 }
             }
@@ -165,7 +165,7 @@ namespace Elvovik.HSC.Gibbs8dll
                     if (solverFA.IsSpecieFixedActivity(j))
                     {
                         double v = activity * solverFA.specieActivityExtend[j];
-                        if (v < 1e-300) v = 0;
+                        if (v < SolverBase.ZERO_VALUE) v = 0;
                         double deltaV = v - solver.result[j];
                         deltaV -= deltaResult[j] * t;
                         solverFA.deltaSpecieWithFA[j] += deltaV;

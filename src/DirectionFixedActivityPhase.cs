@@ -163,7 +163,7 @@ namespace Elvovik.HSC.Gibbs8dll
                 if (!solverFA.IsSpecieFixedActivity(i))
                 {
                     double res = solver.result[i] + deltaResult[i] * t;
-                    if (res < 1e-300) res = 0;
+                    if (res < SolverBase.ZERO_VALUE) res = 0;
                     result[i] = res;
                     if (solver.indexPhase[i] < solver.nf)
                         resultPhase[solver.indexPhase[i]] += res;
@@ -186,7 +186,7 @@ namespace Elvovik.HSC.Gibbs8dll
                     else if (resultPhase[indexPhase] == 0)
                         resultCoeff += Math.Log(solverFA.leftActivityInPhase[indexPhase]);
                     else if (result[i] == 0)
-                        resultCoeff += Math.Log(1e-300 * solverFA.leftActivityInPhase[indexPhase] / resultPhase[indexPhase]);
+                        resultCoeff += Math.Log(SolverBase.ZERO_VALUE * solverFA.leftActivityInPhase[indexPhase] / resultPhase[indexPhase]);
                     else
                         resultCoeff += Math.Log(result[i] * solverFA.leftActivityInPhase[indexPhase] / resultPhase[indexPhase]);
                 }

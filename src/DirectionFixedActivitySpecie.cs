@@ -255,7 +255,7 @@ namespace Elvovik.HSC.Gibbs8dll
 
             // Amounts at or below 1e-300 count as zero and get the largest coefficient, so such a
             // specie is chosen to leave first.
-            if (this.solver.result[indexSpecie] <= 1e-300)
+            if (this.solver.result[indexSpecie] <= SolverBase.ZERO_VALUE)
             {
                 return double.MaxValue;
             }

@@ -133,7 +133,7 @@ namespace Elvovik.HSC.Gibbs8dll
                     if (n == 0)
                     {
                         // A zero amount uses 1e-300 so the log stays finite and strongly negative.
-                        cc += Math.Log(0 + 1e-300 / ni);
+                        cc += Math.Log(SolverBase.ZERO_VALUE / ni);
                     }
                     else
                     {
@@ -158,7 +158,7 @@ namespace Elvovik.HSC.Gibbs8dll
                 double curVal = this.solver.result[index] + this.deltaResult[index] * bestT;
                 // Results below 1e-300, including small negatives from rounding, are set to
                 // exactly zero so later zero tests match.
-                if (curVal < 1e-300)
+                if (curVal < SolverBase.ZERO_VALUE)
                 {
                     curVal = 0;
                 }

@@ -270,7 +270,7 @@ namespace Elvovik.HSC.Gibbs8dll
                         // negative rather than minus infinity.
                         if (n == 0)
                         {
-                            cc += Math.Log(0 + 1e-300 / ni);
+                            cc += Math.Log(SolverBase.ZERO_VALUE / ni);
                         }
                         else
                         {

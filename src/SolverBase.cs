@@ -28,7 +28,7 @@ namespace Elvovik.HSC.Gibbs8dll {
     /// </summary>
     protected const double MAX_COST                    = 1e200;
     protected const double MAX_COUNT_ITERATION         = 3000;
-    internal const double MINIMAL_RELATIVILY_MOVE = (1e-12);
+    internal const double MINIMAL_RELATIVILY_MOVE = 1e-12;
     internal const double STEP_TO_CHECK_MAX_VALUES = 100000;
 
     /// <summary>
@@ -225,7 +225,7 @@ namespace Elvovik.HSC.Gibbs8dll {
       }
 
       //extend costs to variables
-      cc = new double[n + m];
+      cc = new double[nm];
       for (int i = 0; i < n; i++) {
         // Costs are stored negated.
         cc[i] = -c[i];
@@ -378,7 +378,6 @@ namespace Elvovik.HSC.Gibbs8dll {
             }
           }
           result[n + j] = -b[j];
-          cc[n + j] = cc[n + j];
         }
       }
       resultPhase  = new double[nfm];

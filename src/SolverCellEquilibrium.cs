@@ -197,7 +197,7 @@ namespace Elvovik.HSC.Gibbs8dll
                     }
                     else
                     {
-                        for (int j = 0; j < n + m; j++)
+                        for (int j = 0; j < nm; j++)
                         {
                             if (j != n + i) changesDecomposition[j][isBasisColumn[n + i]] = -changesDecomposition[j][isBasisColumn[n + i]];
                         }
@@ -275,7 +275,7 @@ namespace Elvovik.HSC.Gibbs8dll
                             // Solves cc + q + 2*D*zn = 0 for zn, then scales by the metal amount
                             // to get the electron amount; as below, a change above 1e-5 rejects.
                             double electron = (-q[firstSpecieIndex + 1] - cc[firstSpecieIndex + 1]) / 2 / metalPhaseD[j] * result[firstSpecieIndex];
-                            if (Math.Abs(electron - result[firstSpecieIndex + 1]) > 1e-5)
+                            if (Math.Abs(electron - result[firstSpecieIndex + 1]) > EPS_CHANGE_SMALL_VARIABLE_AFTER_SOLVE)
                                 return false;
                             result[firstSpecieIndex + 1] = electron;
                         }
@@ -292,7 +292,7 @@ namespace Elvovik.HSC.Gibbs8dll
                             // water amount (or the phase total in the general branch below).
                             e = Math.Min(1, Math.Max(0, e));
                             double zn = result[indexH2O] * e;
-                            if (Math.Abs(zn - result[k]) > 1e-5)
+                            if (Math.Abs(zn - result[k]) > EPS_CHANGE_SMALL_VARIABLE_AFTER_SOLVE)
                                 return false;
                             result[k] = zn;
                         }
@@ -306,7 +306,7 @@ namespace Elvovik.HSC.Gibbs8dll
                             double e = Math.Exp(-q[k] - cc[k]);
                             e = Math.Min(1, Math.Max(0, e));
                             double zn = resultPhase[j] * e;
-                            if (Math.Abs(zn - result[k]) > 1e-5)
+                            if (Math.Abs(zn - result[k]) > EPS_CHANGE_SMALL_VARIABLE_AFTER_SOLVE)
                                 return false;
                             result[k] = zn;
                         }

@@ -221,7 +221,7 @@ namespace Elvovik.HSC.Gibbs8dll
                     }
                     else
                     {
-                        for (int j = 0; j < n + m; j++)
+                        for (int j = 0; j < nm; j++)
                         {
                             if (j != n + i)
                             {
@@ -326,7 +326,7 @@ namespace Elvovik.HSC.Gibbs8dll
                             // metal amount; as below, a change above 1e-5 rejects the result.
                             double electron = (-coeffSpecInPhase[indexGroup + 1] - cc[indexGroup + 1])/2/
                                               metalPhaseD[nfx]*result[indexGroup];
-                            if (Math.Abs(electron - result[indexGroup + 1]) > 1e-5)
+                            if (Math.Abs(electron - result[indexGroup + 1]) > EPS_CHANGE_SMALL_VARIABLE_AFTER_SOLVE)
                             {
                                 return false;
                             }
@@ -346,7 +346,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                 // above 1e-5 rejects the result.
                                 coeff = Math.Min(1, Math.Max(0, coeff));
                                 double resCoeffX = result[indexH2ONow]*coeff;
-                                if (Math.Abs(resCoeffX - result[ind]) > 1e-5)
+                                if (Math.Abs(resCoeffX - result[ind]) > EPS_CHANGE_SMALL_VARIABLE_AFTER_SOLVE)
                                 {
                                     return false;
                                 }
@@ -364,7 +364,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                 double coeff = Math.Exp(-coeffSpecInPhase[ind] - cc[ind]);
                                 coeff = Math.Min(1, Math.Max(0, coeff));
                                 double resCoeffX = resultPhase[nfx]*coeff;
-                                if (Math.Abs(resCoeffX - result[ind]) > 1e-5)
+                                if (Math.Abs(resCoeffX - result[ind]) > EPS_CHANGE_SMALL_VARIABLE_AFTER_SOLVE)
                                 {
                                     return false;
                                 }

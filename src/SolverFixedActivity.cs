@@ -136,7 +136,7 @@ namespace Elvovik.HSC.Gibbs8dll {
               changesDecomposition[n + i][r] = -changesDecomposition[n + i][r];
             }
           } else {
-            for (int r = 0; r < n + m; r++) {
+            for (int r = 0; r < nm; r++) {
               if (r != n + i) {
                 changesDecomposition[r][isBasisColumn[n + i]] = -changesDecomposition[r][isBasisColumn[n + i]];
               }
