@@ -99,9 +99,9 @@ namespace Elvovik.HSC.Gibbs8dll
         protected int[] arrChangesIndexesBest;
 
         /// <summary>
-        /// Checks category{Direction} for necessity creation.
+        /// Checks the need to create the direction.
         /// </summary>
-        /// <returns>Value that tells whether the category{Direction} needs to be created</returns>
+        /// <returns>Value that tells whether the direction needs to be created</returns>
         public abstract bool PreCheck();
 
         /// <summary>
@@ -147,7 +147,7 @@ namespace Elvovik.HSC.Gibbs8dll
         /// <summary>
         /// Replaces the basis.
         /// </summary>
-        /// <param name="isFullMove">True if species ​​was replaced with the basis</param>
+        /// <param name="isFullMove">True if species was replaced with the basis</param>
         protected abstract void ReplaceBasis(bool isFullMove);
 
         /// <summary>
@@ -347,7 +347,7 @@ namespace Elvovik.HSC.Gibbs8dll
         }
 
         /// <summary>
-        /// Saves the category{Direction} of best parameters.
+        /// Saves the parameters of the direction as the best.
         /// </summary>
         public virtual void SaveBest()
         {
@@ -370,7 +370,7 @@ namespace Elvovik.HSC.Gibbs8dll
         }
 
         /// <summary>
-        /// Downloads category{Direction} of best parameters.
+        /// Loads the best parameters of the direction.
         /// </summary>
         public virtual void LoadBest()
         {
@@ -388,7 +388,7 @@ namespace Elvovik.HSC.Gibbs8dll
         }
 
         /// <summary>
-        /// Clears category{Direction}  of best.
+        /// Clears the best parameters of the direction.
         /// </summary>
         public virtual void ClearBest()
         {

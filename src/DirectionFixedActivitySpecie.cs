@@ -69,9 +69,9 @@ namespace Elvovik.HSC.Gibbs8dll
         }
 
         /// <summary>
-        /// Checks category{Fixed activity specie direction} the need to create a category{Fixed activity specie direction}.
+        /// Checks the need to create a fixed activity specie direction.
         /// </summary>
-        /// <returns>Value that tells whether the category{Fixed activity specie direction} needs to be created</returns>
+        /// <returns>Value that tells whether the fixed activity specie direction needs to be created</returns>
         public override bool PreCheck()
         {
             // Only a nonbasis specie can start this direction; a specie already in the basis
@@ -269,7 +269,7 @@ namespace Elvovik.HSC.Gibbs8dll
         /// <summary>
         /// Replaces the basis.
         /// </summary>
-        /// <param name="isFullMove">True if species ​​was replaced with the basis</param>
+        /// <param name="isFullMove">True if species was replaced with the basis</param>
         protected override void ReplaceBasis(bool isFullMove)
         {
             // A full step stopped at maxT, so the blocking specie found by CalculateMaxT is the
@@ -323,7 +323,7 @@ namespace Elvovik.HSC.Gibbs8dll
         }
         
         /// <summary>
-        /// Saves the category{Fixed activity specie direction} of best parameters.
+        /// Saves the parameters of the fixed activity specie direction as the best.
         /// </summary>
         public override void SaveBest()
         {
@@ -333,7 +333,7 @@ namespace Elvovik.HSC.Gibbs8dll
         }
         
         /// <summary>
-        /// Downloads category{Fixed activity specie direction} of best parameters.
+        /// Loads the best parameters of the fixed activity specie direction.
         /// </summary>
         public override void LoadBest()
         {

@@ -305,7 +305,7 @@ namespace Elvovik.HSC.Gibbs8dll
         /// <summary>
         /// Replaces the basis .
         /// </summary>
-        /// <param name="isFullMove">True if species ​​was replaced with the basis</param>
+        /// <param name="isFullMove">True if species was replaced with the basis</param>
         protected override void ReplaceBasis(bool isFullMove)
         {
             // Without restrictions.

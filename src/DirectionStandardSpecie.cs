@@ -59,9 +59,9 @@ namespace Elvovik.HSC.Gibbs8dll
         }
 
         /// <summary>
-        /// Checks the need to create a specie category{Direction}.
+        /// Checks the need to create a specie direction.
         /// </summary>
-        /// <returns>Value that tells whether the specie category{Direction} needs to be created</returns>
+        /// <returns>Value that tells whether the specie direction needs to be created</returns>
         public override sealed bool PreCheck()
         {
             if (solver.isBasisColumn[this.indexSpecie] >= 0)
@@ -203,7 +203,7 @@ namespace Elvovik.HSC.Gibbs8dll
         /// <summary>
         /// Replaces the basis.
         /// </summary>
-        /// <param name="isFullMove">True if species ​​was replaced with the basis</param>
+        /// <param name="isFullMove">True if species was replaced with the basis</param>
         protected override void ReplaceBasis(bool isFullMove)
         {
             // A full step means the specie that hit zero at maxT leaves the basis in exchange for
@@ -255,7 +255,7 @@ namespace Elvovik.HSC.Gibbs8dll
         }
         
         /// <summary>
-        /// Saves the specie category{Direction} of best parameters.
+        /// Saves the parameters of the specie direction as the best.
         /// </summary>
         public override void SaveBest()
         {
@@ -265,7 +265,7 @@ namespace Elvovik.HSC.Gibbs8dll
         }
         
         /// <summary>
-        /// Downloads specie category{Direction} of best parameters.
+        /// Loads the best parameters of the specie direction.
         /// </summary>
         public override void LoadBest()
         {
