@@ -18,13 +18,13 @@ namespace Elvovik.HSC.Gibbs8dll
         public double[] metalPhaseD;
         public int[] indexH2O;
 
-        public SolverCellEquilibrium(double[,] matrix, double[] vector, double[] cc, int[] indexPhase, bool[] isInvariantPhase, bool[] isMetalPhase, double[] metalPhaseD, int[] indexH2O)
-            : this(matrix, vector, cc, indexPhase, isInvariantPhase, isMetalPhase, metalPhaseD, indexH2O, null, 0)
+        public SolverCellEquilibrium(double[,] a, double[] b, double[] c, int[] sizePhase, bool[] isInvariantPhase, bool[] isMetalPhase, double[] metalPhaseD, int[] indexH2O)
+            : this(a, b, c, sizePhase, isInvariantPhase, isMetalPhase, metalPhaseD, indexH2O, null, 0)
         {
         }
 
-        public SolverCellEquilibrium(double[,] matrix, double[] vector, double[] cc, int[] indexPhase, bool[] isInvariantPhase, bool[] isMetalPhase, double[] metalPhaseD, int[] indexH2O, string caption, int step)
-            : base(matrix, vector, cc, indexPhase, isInvariantPhase, caption, step)
+        public SolverCellEquilibrium(double[,] a, double[] b, double[] c, int[] sizePhase, bool[] isInvariantPhase, bool[] isMetalPhase, double[] metalPhaseD, int[] indexH2O, string caption, int step)
+            : base(a, b, c, sizePhase, isInvariantPhase, caption, step)
         {
             this.isMetalPhase = isMetalPhase;
             this.metalPhaseD = metalPhaseD;
