@@ -1072,12 +1072,12 @@ namespace Elvovik.HSC.Gibbs8dll
                 for (int i = 0; i <= m; i++)
                 {
                     int index = indexBasisColumn[i];
-                    double bb = result[index] + changesColumn_changedColumn[i] * maxChange;
+                    double value = result[index] + changesColumn_changedColumn[i] * maxChange;
                     if (i < m)
                         isMoveBasisXAlpha |=
-                            Math.Abs((result[index] - bb) / result[index]) >
+                            Math.Abs((result[index] - value) / result[index]) >
                                     MINIMAL_RELATIVILY_MOVE;
-                    result[index] = bb;
+                    result[index] = value;
                 }
                 // If no basis amount moved noticeably, the column is ignored until the list is
                 // cleared. Otherwise the list is cleared only once the trust region is exhausted.
@@ -1145,13 +1145,13 @@ namespace Elvovik.HSC.Gibbs8dll
             }
             normalizeX(result, result_sum);
             calcC(result, coefficientsMinimize);
-            int sum2 = 0;
+            int start = 0;
             for (int k = 0; k < nf; k++)
             {
                 int count = f[k];
                 bool isEmpty = true;
                 for (int j = 0; j < count; j++)
-                    if (result[sum2 + j] > ZERO_VALUE)
+                    if (result[start + j] > ZERO_VALUE)
                     {
                         isEmpty = false;
                         break;
@@ -1160,7 +1160,7 @@ namespace Elvovik.HSC.Gibbs8dll
                 {
                     for (int j = 0; j < count; j++)
                     {
-                        int t = sum2 + j;
+                        int t = start + j;
                         if (isBasisColumn[t] < 0)
                         {
                             double value = 0;
@@ -1183,7 +1183,7 @@ namespace Elvovik.HSC.Gibbs8dll
                         }
                     }
                 }
-                sum2 += count;
+                start += count;
             }
             // Amounts at the floor are reported as exactly 0.
             for (int i = 0; i < n; i++)
@@ -1193,23 +1193,23 @@ namespace Elvovik.HSC.Gibbs8dll
             }
 
             // Only the n species are kept; the added columns are dropped.
-            var tx = result;
+            var allValues = result;
             result = new double[n];
             for (int i = 0; i < n; i++)
-                result[i] = tx[i];
+                result[i] = allValues[i];
             // Objective: −Σ x·(cc + ln(x/phase total)), with cc = −c. Phases with a total of at most
             // 1e-10 and species at or below 1e-8 are skipped, which avoids log of zero.
             func = 0;
-            int index0 = 0;
+            int first = 0;
             for (int i = 0; i < nf; i++)
             {
                 int count = f[i];
                 double sum = 0;
-                for (int j = index0; j < index0 + count; j++)
+                for (int j = first; j < first + count; j++)
                     sum += result[j];
                 if (sum > 1e-10)
                 {
-                    for (int j = index0; j < index0 + count; j++)
+                    for (int j = first; j < first + count; j++)
                     {
                         if (result[j] > 1e-8)
                         {
@@ -1217,7 +1217,7 @@ namespace Elvovik.HSC.Gibbs8dll
                         }
                     }
                 }
-                index0 += count;
+                first += count;
             }
             return true;
         }

@@ -63,16 +63,16 @@ namespace Elvovik.HSC.Gibbs8dll {
       for (int i = 0; i < m; i++) {
         // Column indices are sorted by amount, largest first, so the balance is reduced largest
         // term first.
-        int[] arrEl = new int[nm];
+        int[] order = new int[nm];
         for (int j = 0; j < nm; j++){
-          arrEl[j] = j;
+          order[j] = j;
         }
         for (int k = 1; k < nm; k++) {
           for (int i1 = 0; i1 < k; i1++) {
-            if (result[arrEl[i1]] < result[arrEl[k]]) {
-              int dummy = arrEl[k];
-              arrEl[k] = arrEl[i1];
-              arrEl[i1] = dummy;
+            if (result[order[i1]] < result[order[k]]) {
+              int swap = order[k];
+              order[k] = order[i1];
+              order[i1] = swap;
             }
           }
         }
@@ -80,10 +80,10 @@ namespace Elvovik.HSC.Gibbs8dll {
         double temp = b[i];
         for (int j = 0; j < nm; j++) {
           // Only this element's own slack counts; the other slacks hold other elements.
-          if ((arrEl[j]) < n) {
-            temp -= a[i, arrEl[j]] * result[arrEl[j]];
-          } else if ((n + i) == (arrEl[j])) {
-            temp -= b[i] < 0 ? -result[arrEl[j]] : result[arrEl[j]];
+          if (order[j] < n) {
+            temp -= a[i, order[j]] * result[order[j]];
+          } else if (n + i == order[j]) {
+            temp -= b[i] < 0 ? -result[order[j]] : result[order[j]];
           }
         }
         if (b[i] < 0) temp = -temp;
