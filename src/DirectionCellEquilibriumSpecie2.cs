@@ -161,16 +161,16 @@ namespace Elvovik.HSC.Gibbs8dll
             {
                 indexMoveOut = -1;
 
-                double mx = CalculateSpeedChangeCoeff(indexSpecie);
+                double coeffMax = CalculateSpeedChangeCoeff(indexSpecie);
                 for (int ind = 0; ind < countChangesIndexes; ind++)
                 {
                     int i = arrChangesIndexes[ind];
                     if (solver.isBasisColumn[i] != -1)
                     {
-                        double mi = CalculateSpeedChangeCoeff(i);
-                        if (mx < mi)
+                        double curCoeff = CalculateSpeedChangeCoeff(i);
+                        if (coeffMax < curCoeff)
                         {
-                            mx = mi;
+                            coeffMax = curCoeff;
                             indexMoveOut = i;
                         }
                     }

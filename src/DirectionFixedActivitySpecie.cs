@@ -292,17 +292,17 @@ namespace Elvovik.HSC.Gibbs8dll
             double coeffMax = CalculateSpeedChangeCoeff(this.indexSpecie);
             for (int i = 0; i < this.countChangesIndexes; i++)
             {
-                int indexBasisColumnNonbasis = this.arrChangesIndexes[i];
+                int indexCol = this.arrChangesIndexes[i];
                 // Only species currently in the basis can leave.
-                if (this.solver.isBasisColumn[indexBasisColumnNonbasis] != -1)
+                if (this.solver.isBasisColumn[indexCol] != -1)
                 {
-                    double curCoeff = CalculateSpeedChangeCoeff(indexBasisColumnNonbasis);
+                    double curCoeff = CalculateSpeedChangeCoeff(indexCol);
                     // The strict comparison keeps the first maximum in the descending index order
                     // on ties.
                     if (coeffMax < curCoeff)
                     {
                         coeffMax = curCoeff;
-                        this.indexMoveOut = indexBasisColumnNonbasis;
+                        this.indexMoveOut = indexCol;
                     }
                 }
             }
