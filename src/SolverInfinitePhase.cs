@@ -943,7 +943,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                 {
                                     for (int j = 0; j < nm; j++)
                                     {
-                                        result[j] = constSpecie[j] ? result[j] : result[j] + deltaX[j];
+                                        if (!constSpecie[j]) result[j] += deltaX[j];
                                     }
                                     changedResult = true;
                                 }

@@ -753,7 +753,7 @@ namespace Elvovik.HSC.Gibbs8dll
                                         {
                                             break;
                                         }
-                                                        for (int k = 0; k < this.nm; k++)
+                                        for (int k = 0; k < this.nm; k++)
                                         {
                                             trialX[k] = this.result[k] + direction[k] * middle;
                                         }
